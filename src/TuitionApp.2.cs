@@ -89,7 +89,7 @@ public partial class TuitionApp
             if (Rec.Id(tutor, TutorColumns.UserId) == student) throw Fail(Errors.CANNOT_BOOK_YOURSELF);
 
             var start = Rec.Utc(request.StartUtc);
-            var slotMinutes = await SettingIntAsync(Settings.SlotMinutes);
+            var slotMinutes = await SettingIntAsync(TuitionSettingKeys.SlotMinutes);
             var duration = Rec.Int(offering, OfferingColumns.DurationMinutes);
 
             // Only a one-minute window, because the only question is whether this exact instant is
@@ -181,13 +181,13 @@ public partial class TuitionApp
             names.Tutors[tutorId] = tutor;
             names.Offerings[Rec.Id(offering, OfferingColumns.Id)] = offering;
 
-            return Successes.BOOKING_CREATED.GetAPIResult(new { Booking = StudentBooking(booking, names, await SettingIntAsync(Settings.FreeCancellationHours)), CreditBalance = balance });
+            return Successes.BOOKING_CREATED.GetAPIResult(new { Booking = StudentBooking(booking, names, await SettingIntAsync(TuitionSettingKeys.FreeCancellationHours)), CreditBalance = balance });
         });
 
     // A trial counts against the limit unless it was cancelled or refunded.
     private async Task<bool> TrialAvailableAsync(Guid student, Guid tutorId)
     {
-        var limit = await SettingIntAsync(Settings.TrialsPerStudentPerTutor);
+        var limit = await SettingIntAsync(TuitionSettingKeys.TrialsPerStudentPerTutor);
 
         var previous = await RowsAsync("HWS_APP_TUITION_BOOKINGS",
             Eq(BookingColumns.Student, student),
@@ -229,14 +229,14 @@ public partial class TuitionApp
                 Offering = offeringId,
                 Kind = Rec.Str(offering, OfferingColumns.Kind),
                 CreditPrice = price,
-                WalletCode = await SettingAsync(Settings.WalletCode),
+                WalletCode = await SettingAsync(TuitionSettingKeys.WalletCode),
                 CreditBalance = balance,
                 CanAfford = price <= 0 || balance >= price,
                 IsTrial = isTrial,
                 TrialAvailable = trialAvailable,
                 IsOwnOffering = Rec.Id(tutor!, TutorColumns.UserId) == student,
-                FreeCancellationHours = await SettingIntAsync(Settings.FreeCancellationHours),
-                MarkingTurnaroundDays = await SettingIntAsync(Settings.MarkingTurnaroundDays)
+                FreeCancellationHours = await SettingIntAsync(TuitionSettingKeys.FreeCancellationHours),
+                MarkingTurnaroundDays = await SettingIntAsync(TuitionSettingKeys.MarkingTurnaroundDays)
             });
         });
 
@@ -245,7 +245,7 @@ public partial class TuitionApp
         {
             var student = await RequireUserAsync();
             var names = await NamesAsync();
-            var freeHours = await SettingIntAsync(Settings.FreeCancellationHours);
+            var freeHours = await SettingIntAsync(TuitionSettingKeys.FreeCancellationHours);
 
             var bookings = await RowsAsync("HWS_APP_TUITION_BOOKINGS", Eq(BookingColumns.Student, student));
 
@@ -268,7 +268,7 @@ public partial class TuitionApp
             // Example with 24 free-cancellation hours: cancelling 30 hours ahead refunds the
             // student, and 23 hours ahead lets the tutor keep the earning. Exactly 24 hours still
             // refunds.
-            var refund = notice >= TimeSpan.FromHours(await SettingIntAsync(Settings.FreeCancellationHours));
+            var refund = notice >= TimeSpan.FromHours(await SettingIntAsync(TuitionSettingKeys.FreeCancellationHours));
 
             return await CancelAsync(booking, BookingStatuses.CancelledByStudent, refund);
         });
@@ -343,7 +343,7 @@ public partial class TuitionApp
 
             // Moving a lesson needs the same notice that a free cancellation needs. Anything
             // shorter is refused, not charged.
-            if (Rec.Str(booking, BookingColumns.Status) != BookingStatuses.Confirmed || oldStart - now < TimeSpan.FromHours(await SettingIntAsync(Settings.FreeCancellationHours)))
+            if (Rec.Str(booking, BookingColumns.Status) != BookingStatuses.Confirmed || oldStart - now < TimeSpan.FromHours(await SettingIntAsync(TuitionSettingKeys.FreeCancellationHours)))
                 throw Fail(Errors.BOOKING_CANNOT_BE_RESCHEDULED);
 
             var tutor = await ByIdAsync("HWS_APP_TUITION_TUTORS", tutorId);
@@ -351,7 +351,7 @@ public partial class TuitionApp
             if (!IsBookable(tutor) || offering == null) throw Fail(Errors.BOOKING_CANNOT_BE_RESCHEDULED);
 
             var newStart = Rec.Utc(request.StartUtc);
-            var slotMinutes = await SettingIntAsync(Settings.SlotMinutes);
+            var slotMinutes = await SettingIntAsync(TuitionSettingKeys.SlotMinutes);
 
             // The length of the lesson is the booked one rather than the offering's current
             // one, in case a tutor has changed the latter since

@@ -79,15 +79,15 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
             // windows are half-open, [start, end).
             var previousFrom = from.AddDays(-days);
 
-            var tutors = await RowsAsync("OBROVIK_APP_TUITION_TUTORS");
-            var bookings = await RowsAsync("OBROVIK_APP_TUITION_BOOKINGS");
-            var submissions = await RowsAsync("OBROVIK_APP_TUITION_SUBMISSIONS");
+            var tutors = await RowsAsync("HWS_APP_TUITION_TUTORS");
+            var bookings = await RowsAsync("HWS_APP_TUITION_BOOKINGS");
+            var submissions = await RowsAsync("HWS_APP_TUITION_SUBMISSIONS");
             // Reversed earnings are dropped once here, so every money figure, the series and the
             // top tutors exclude them.
-            var earnings = (await RowsAsync("OBROVIK_APP_TUITION_EARNINGS")).Where(e => Rec.Str(e, "Status") != "Reversed").ToList();
-            var payouts = await RowsAsync("OBROVIK_APP_TUITION_PAYOUTS");
-            var offerings = await RowsAsync("OBROVIK_APP_TUITION_OFFERINGS");
-            var subjects = await RowsAsync("OBROVIK_APP_TUITION_SUBJECTS");
+            var earnings = (await RowsAsync("HWS_APP_TUITION_EARNINGS")).Where(e => Rec.Str(e, "Status") != "Reversed").ToList();
+            var payouts = await RowsAsync("HWS_APP_TUITION_PAYOUTS");
+            var offerings = await RowsAsync("HWS_APP_TUITION_OFFERINGS");
+            var subjects = await RowsAsync("HWS_APP_TUITION_SUBJECTS");
             // ToDictionary throws if two rows share an Id.
             var names = new Names
             {
@@ -174,7 +174,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
                     Completed = completed,
                     NoShows = noShow,
                     Cancelled = cancelled,
-                    PreviousHeld = HeldCount(bookings.Where(b => Rec.Date(b, "StartUtc") >= previousFrom && Rec.Date(b, "StartUtc") < from))
+                    PreviousHeld = CountHeldLessons(bookings.Where(b => Rec.Date(b, "StartUtc") >= previousFrom && Rec.Date(b, "StartUtc") < from))
                 },
                 Essays = new
                 {
@@ -188,20 +188,20 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
                 },
                 Money = new
                 {
-                    GrossGbp = SumGbp(periodEarnings, "GrossGbp"),
-                    CommissionGbp = SumGbp(periodEarnings, "CommissionGbp"),
-                    NetGbp = SumGbp(periodEarnings, "NetGbp"),
-                    PreviousGrossGbp = SumGbp(previousEarnings, "GrossGbp"),
-                    PreviousCommissionGbp = SumGbp(previousEarnings, "CommissionGbp"),
-                    PayableGbp = SumGbp(earnings.Where(e => Rec.Str(e, "Status") == "Payable"), "NetGbp"),
+                    GrossGbp = SumColumn(periodEarnings, "GrossGbp"),
+                    CommissionGbp = SumColumn(periodEarnings, "CommissionGbp"),
+                    NetGbp = SumColumn(periodEarnings, "NetGbp"),
+                    PreviousGrossGbp = SumColumn(previousEarnings, "GrossGbp"),
+                    PreviousCommissionGbp = SumColumn(previousEarnings, "CommissionGbp"),
+                    PayableGbp = SumColumn(earnings.Where(e => Rec.Str(e, "Status") == "Payable"), "NetGbp"),
                     PayableTutors = earnings.Where(e => Rec.Str(e, "Status") == "Payable").Select(e => Rec.Id(e, "Tutor")).Distinct().Count(),
-                    PaidOutGbp = SumGbp(payouts.Where(p => Rec.Date(p, "PaidOn") >= from && Rec.Date(p, "PaidOn") < to), "AmountGbp")
+                    PaidOutGbp = SumColumn(payouts.Where(p => Rec.Date(p, "PaidOn") >= from && Rec.Date(p, "PaidOn") < to), "AmountGbp")
                 },
                 Series = series,
                 TopTutors = topTutors,
-                Upcoming = upcoming.Take(6).Select(b => LessonShape(b)).ToList(),
-                Disputes = disputed.Take(6).Select(b => LessonShape(b)).ToList(),
-                EssayQueue = submissionsWaiting.Take(6).Select(s => SubmissionShape(s, names.Offering(Rec.Id(s, "Offering")))).ToList()
+                Upcoming = upcoming.Take(6).Select(b => AdminBooking(b, names)).ToList(),
+                Disputes = disputed.Take(6).Select(b => AdminBooking(b, names)).ToList(),
+                EssayQueue = submissionsWaiting.Take(6).Select(s => AdminSubmission(s, names)).ToList()
             });
         });
 
@@ -229,7 +229,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
         // EarningShape reports Marking when a Submission is set, and Lesson otherwise.
         if (bookingId.HasValue) data["Booking"] = bookingId.Value;
         if (submissionId.HasValue) data["Submission"] = submissionId.Value;
-        var result = await InsertAsync("OBROVIK_APP_TUITION_EARNINGS", data);
+        var result = await InsertAsync("HWS_APP_TUITION_EARNINGS", data);
         // A unique-index clash on SourceKey means this earning already exists, so it is ignored.
         // This makes repeated writes for the same source harmless.
         if (!result.Success && !IsUniqueViolation(result))
@@ -239,7 +239,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
     private async Task ReverseEarningAsync(string sourceKey)
     {
         // Only rows still Payable are flipped. Rows with any other status keep their status.
-        Ensure(await UpdateAsync("OBROVIK_APP_TUITION_EARNINGS", new Dictionary<string, object?> { ["Status"] = "Reversed" },
+        Ensure(await UpdateAsync("HWS_APP_TUITION_EARNINGS", new Dictionary<string, object?> { ["Status"] = "Reversed" },
             Eq("SourceKey", sourceKey), Eq("Status", "Payable")));
     }
 

@@ -36,7 +36,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
         var tutors = new Dictionary<Guid, Dictionary<string, object?>>();
         var offerings = new Dictionary<Guid, Dictionary<string, object?>>();
         int sent = 0;
-        foreach (var booking in await RowsAsync("OBROVIK_APP_TUITION_BOOKINGS", Eq("Status", "Confirmed")))
+        foreach (var booking in await RowsAsync("HWS_APP_TUITION_BOOKINGS", Eq("Status", "Confirmed")))
         {
             var start = Rec.Date(booking, "StartUtc");
             // Bookings that have already started get no reminder. Status is checked again because
@@ -62,12 +62,12 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
             var offeringId = Rec.Id(booking, "Offering");
             // Tutor and offering rows are cached for this run only. A row that is not found is not
             // cached, so it is looked up again for each booking that names it.
-            if (!tutors.ContainsKey(tutorId) && await ByIdAsync("OBROVIK_APP_TUITION_TUTORS", tutorId) is { } tutorRow)
+            if (!tutors.ContainsKey(tutorId) && await ByIdAsync("HWS_APP_TUITION_TUTORS", tutorId) is { } tutorRow)
             {
                 tutors[tutorId] = tutorRow;
             }
 
-            if (!offerings.ContainsKey(offeringId) && await ByIdAsync("OBROVIK_APP_TUITION_OFFERINGS", offeringId) is { } offeringRow)
+            if (!offerings.ContainsKey(offeringId) && await ByIdAsync("HWS_APP_TUITION_OFFERINGS", offeringId) is { } offeringRow)
             {
                 offerings[offeringId] = offeringRow;
             }
@@ -81,7 +81,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 
             // The whole set of due flags is written in one update. SendBookingEmailsAsync never
             // throws on email failure, so a failed send does not stop the flags being set.
-            await UpdateAsync("OBROVIK_APP_TUITION_BOOKINGS", due.ToDictionary(flag => flag, _ => (object?)true), Eq("Id", Rec.Id(booking, "Id")));
+            await UpdateAsync("HWS_APP_TUITION_BOOKINGS", due.ToDictionary(flag => flag, _ => (object?)true), Eq("Id", Rec.Id(booking, "Id")));
             // This counts bookings reminded, not emails sent.
             sent++;
         }
@@ -99,7 +99,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
         // after 10:00 the next day. A grace of 0 completes it as soon as it ends.
         var cutoff = now.AddHours(-grace);
         int completed = 0;
-        foreach (var booking in await RowsAsync("OBROVIK_APP_TUITION_BOOKINGS", Eq("Status", "Confirmed")))
+        foreach (var booking in await RowsAsync("HWS_APP_TUITION_BOOKINGS", Eq("Status", "Confirmed")))
         {
             if (Rec.Date(booking, "EndUtc") is not { } end || end > cutoff
                 || Rec.Str(booking, "Status") != "Confirmed")
@@ -115,7 +115,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
                 await WriteBookingEarningAsync(booking);
 
                 // Compare-and-swap: only a booking that is still Confirmed is completed.
-                if ((await UpdateAsync("OBROVIK_APP_TUITION_BOOKINGS", new Dictionary<string, object?> { { "Status", "Completed" } }, Eq("Id", Rec.Id(booking, "Id")), Eq("Status", "Confirmed"))).Success)
+                if ((await UpdateAsync("HWS_APP_TUITION_BOOKINGS", new Dictionary<string, object?> { { "Status", "Completed" } }, Eq("Id", Rec.Id(booking, "Id")), Eq("Status", "Confirmed"))).Success)
                 {
                     completed++;
                 }
@@ -194,7 +194,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
         // Starting from the defaults means every known key always has a value. Unknown keys in the
         // table are ignored, and a stored value that fails validation falls back to its default.
         var settings = new Dictionary<string, string>(TuitionSettingKeys.Defaults, StringComparer.OrdinalIgnoreCase);
-        foreach (var row in await RowsAsync("OBROVIK_APP_TUITION_SETTINGS"))
+        foreach (var row in await RowsAsync("HWS_APP_TUITION_SETTINGS"))
         {
             string key = Rec.Str(row, "Key");
             string value = Rec.Str(row, "Value");
@@ -249,12 +249,12 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
     private async Task SeedSettingsAsync()
     {
         // Keys are compared case-insensitively, matching how SettingsAsync reads them.
-        var existing = (await RowsAsync("OBROVIK_APP_TUITION_SETTINGS")).Select(row => Rec.Str(row, "Key")).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var existing = (await RowsAsync("HWS_APP_TUITION_SETTINGS")).Select(row => Rec.Str(row, "Key")).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var (key, value) in TuitionSettingKeys.Defaults)
         {
             if (!existing.Contains(key))
             {
-                var result = await InsertAsync("OBROVIK_APP_TUITION_SETTINGS", new Dictionary<string, object?> { { "Key", key }, { "Value", value } });
+                var result = await InsertAsync("HWS_APP_TUITION_SETTINGS", new Dictionary<string, object?> { { "Key", key }, { "Value", value } });
 
                 // Two instances can race on first start: losing that race is fine.
                 if (!result.Success && !IsUniqueViolation(result))
@@ -292,13 +292,13 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
         }
 
         // A missing row reads as its default: update falls back to insert for it.
-        if (await RowAsync("OBROVIK_APP_TUITION_SETTINGS", Eq("Key", key)) == null)
+        if (await RowAsync("HWS_APP_TUITION_SETTINGS", Eq("Key", key)) == null)
         {
-            Ensure(await InsertAsync("OBROVIK_APP_TUITION_SETTINGS", new Dictionary<string, object?> { { "Key", key }, { "Value", value } }));
+            Ensure(await InsertAsync("HWS_APP_TUITION_SETTINGS", new Dictionary<string, object?> { { "Key", key }, { "Value", value } }));
         }
         else
         {
-            Ensure(await UpdateAsync("OBROVIK_APP_TUITION_SETTINGS", new Dictionary<string, object?> { { "Value", value } }, Eq("Key", key)));
+            Ensure(await UpdateAsync("HWS_APP_TUITION_SETTINGS", new Dictionary<string, object?> { { "Value", value } }, Eq("Key", key)));
         }
 
         // Only this instance's cache is dropped. Any other running copy keeps its values until its

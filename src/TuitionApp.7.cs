@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Dorravel.Workspace.Abstractions.Core;
 using Dorravel.Workspace.Abstractions.Providers.Database;
+using Dorravel.Workspace.App.Tuition.Constants;
 using Dorravel.Workspace.App.Tuition.Extensions;
 using Dorravel.Workspace.App.Tuition.Helpers;
 using Dorravel.Workspace.App.Tuition.Interfaces;
@@ -28,7 +29,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
     public Task<APIResult> AdminGetSubjects(object? obj) => Run("Reading subjects", async () =>
     {
         List<Dictionary<string, object?>> rows =
-            await RowsAsync("OBROVIK_APP_TUITION_SUBJECTS");
+            await RowsAsync("HWS_APP_TUITION_SUBJECTS");
         return Loaded(rows
             .OrderBy(s => Rec.Int(s, "SortOrder"))
             .ThenBy(s => Rec.Str(s, "Name"), StringComparer.OrdinalIgnoreCase)
@@ -58,12 +59,12 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
         // Slug is UNIQUE at the database; checking first returns a clean error instead of a
         // driver exception.
         Dictionary<string, object?>? sameSlug = await RowAsync(
-            "OBROVIK_APP_TUITION_SUBJECTS", Eq("Slug", slug));
+            "HWS_APP_TUITION_SUBJECTS", Eq("Slug", slug));
 
         // A missing Id or Guid.Empty means a new subject.
         if (request.Id is { } id && id != Guid.Empty)
         {
-            if (await ByIdAsync("OBROVIK_APP_TUITION_SUBJECTS", id) is null)
+            if (await ByIdAsync("HWS_APP_TUITION_SUBJECTS", id) is null)
                 throw Fail(Errors.SUBJECT_NOT_FOUND);
             // A row may keep its own slug. The slug only counts as taken when a different subject
             // holds it.
@@ -71,12 +72,12 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
                 throw Fail(Errors.SLUG_TAKEN);
             // A failed update is reported as SLUG_TAKEN, since another row may claim the slug
             // between the check above and this write.
-            Ensure(await UpdateAsync("OBROVIK_APP_TUITION_SUBJECTS", data, Eq("Id", id)), Errors.SLUG_TAKEN);
+            Ensure(await UpdateAsync("HWS_APP_TUITION_SUBJECTS", data, Eq("Id", id)), Errors.SLUG_TAKEN);
         }
         else
         {
             if (sameSlug is not null) throw Fail(Errors.SLUG_TAKEN);
-            Ensure(await InsertAsync("OBROVIK_APP_TUITION_SUBJECTS", data), Errors.SLUG_TAKEN);
+            Ensure(await InsertAsync("HWS_APP_TUITION_SUBJECTS", data), Errors.SLUG_TAKEN);
         }
         return Successes.SAVED.GetAPIResult();
     });
@@ -85,14 +86,14 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
     public Task<APIResult> AdminDeleteSubject(object? obj) => Run("Deleting a subject", async () =>
     {
         Guid id = Request<IdModel>(obj).Id;
-        if (await ByIdAsync("OBROVIK_APP_TUITION_SUBJECTS", id) is null)
+        if (await ByIdAsync("HWS_APP_TUITION_SUBJECTS", id) is null)
             throw Fail(Errors.SUBJECT_NOT_FOUND);
         // Any offering that still points at the subject blocks the delete.
-        if ((await RowsAsync("OBROVIK_APP_TUITION_OFFERINGS",
+        if ((await RowsAsync("HWS_APP_TUITION_OFFERINGS",
                 Eq("Subject", id))).Count > 0)
             throw Fail(Errors.IN_USE);
 
-        Ensure(await DeleteAsync("OBROVIK_APP_TUITION_SUBJECTS", Eq("Id", id)));
+        Ensure(await DeleteAsync("HWS_APP_TUITION_SUBJECTS", Eq("Id", id)));
         return Successes.DELETED.GetAPIResult();
     });
 
@@ -104,13 +105,13 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
         AdminListModel request = Request<AdminListModel>(obj);
         // A missing or empty tutor lists every offering.
         List<Dictionary<string, object?>> offerings = request.Tutor is { } tutor && tutor != Guid.Empty
-            ? await RowsAsync("OBROVIK_APP_TUITION_OFFERINGS", Eq("Tutor", tutor))
-            : await RowsAsync("OBROVIK_APP_TUITION_OFFERINGS");
+            ? await RowsAsync("HWS_APP_TUITION_OFFERINGS", Eq("Tutor", tutor))
+            : await RowsAsync("HWS_APP_TUITION_OFFERINGS");
         return Loaded(offerings.OrderBy(o => Rec.Str(o, "Title"), StringComparer.OrdinalIgnoreCase)
             .Select(o => OfferingShape(o, true)).ToList());
     });
 
-    /// <summary>Admin save: the offering is saved unpublished, and an existing one keeps its tutor.</summary>
+    /// <summary>Admin save: any offering may be edited, and an existing one keeps its tutor.</summary>
     public Task<APIResult> AdminSaveOffering(object? obj) => Run("Saving an offering", async () =>
     {
         SaveOfferingModel request = Request<SaveOfferingModel>(obj);
@@ -118,12 +119,12 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
         if (request.Id is { } id && id != Guid.Empty)
         {
             Dictionary<string, object?> existing = await ByIdAsync(
-                "OBROVIK_APP_TUITION_OFFERINGS", id) ?? throw Fail(Errors.OFFERING_NOT_FOUND);
+                "HWS_APP_TUITION_OFFERINGS", id) ?? throw Fail(Errors.OFFERING_NOT_FOUND);
             // On update, the stored tutor wins and the tutor in the request is ignored.
             tutor = Rec.Id(existing, "Tutor");
         }
-        // Offerings saved by an admin are never published here.
-        return await SaveOfferingAsync(request, tutor, publish: false);
+        // ownOnly false is the admin path: the offering need not belong to the caller.
+        return await SaveOfferingAsync(request, tutor, ownOnly: false);
     });
 
     // === CREDITS ============================================================================
@@ -151,7 +152,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 
     /// <summary>Takes <paramref name="amount"/> coins from <paramref name="user"/>.</summary>
     private async Task<APIResult> DeductAsync(Guid user, decimal amount, string transactionType,
-        Guid reference, string idempotencyKey) => await WalletAsync("OBROVIK_APP_DIGITAL_WALLET_DEDUCT_CREDITS", new Dictionary<string, object?>
+        Guid reference, string idempotencyKey) => await WalletAsync(ExternalActions.WalletDeduct, new Dictionary<string, object?>
         {
             ["UserId"] = user, ["Amount"] = amount, ["WalletCode"] = await SettingAsync("WalletCode"),
             ["TransactionType"] = transactionType, ["ExternalReferenceId"] = reference.ToString(),
@@ -160,7 +161,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 
     /// <summary>Gives <paramref name="user"/> <paramref name="amount"/> coins.</summary>
     private async Task<APIResult> DepositAsync(Guid user, decimal amount, string transactionType,
-        string reference, string idempotencyKey) => await WalletAsync("OBROVIK_APP_DIGITAL_WALLET_DEPOSIT_CREDITS", new Dictionary<string, object?>
+        string reference, string idempotencyKey) => await WalletAsync(ExternalActions.WalletDeposit, new Dictionary<string, object?>
         {
             ["UserId"] = user, ["Amount"] = amount, ["WalletCode"] = await SettingAsync("WalletCode"),
             ["TransactionType"] = transactionType, ["ExternalReferenceId"] = reference,
@@ -170,7 +171,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
     /// <summary>The user's live balance, or null when the wallet cannot be read.</summary>
     private async Task<decimal?> BalanceAsync(Guid user)
     {
-        APIResult result = await WalletAsync("OBROVIK_APP_DIGITAL_WALLET_GET_WALLET_BALANCE", new Dictionary<string, object?>
+        APIResult result = await WalletAsync(ExternalActions.WalletBalance, new Dictionary<string, object?>
         {
             ["UserId"] = user, ["WalletCode"] = await SettingAsync("WalletCode"),
         });

@@ -22,20 +22,22 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 	/// with the same Id, or two rows whose Id is missing or unparseable (both read as Guid.Empty),
 	/// make this throw.
 	/// </summary>
-	private async Task<Names> Lists()
+	private async Task<Names> NamesAsync() => new Names
 	{
-		var n = new Names();
-		n.Tutors = (await RowsAsync("HWS_APP_TUITION_TUTORS")).ToDictionary(t => Rec.Id(t));
-		n.Offerings = (await RowsAsync("HWS_APP_TUITION_OFFERINGS")).ToDictionary(o => Rec.Id(o));
-		return n;
-	}
+		Tutors = (await RowsAsync("HWS_APP_TUITION_TUTORS")).ToDictionary(t => Rec.Id(t)),
+		Offerings = (await RowsAsync("HWS_APP_TUITION_OFFERINGS")).ToDictionary(o => Rec.Id(o))
+	};
+	/// <summary>Synchronous reads for the dashboard overload below.</summary>
+	private List<Dictionary<string, object?>> Rows(string collection) => RowsAsync(collection).GetAwaiter().GetResult();
+
+	private Dictionary<string, object?> Settings() => SettingsAsync().GetAwaiter().GetResult().ToDictionary(pair => pair.Key, pair => (object?)pair.Value);
 	#endregion
 
 	#region Dashboards
 
 	public object? AdminGetDashboard(Dictionary<string, object?> data, HttpContext httpContext, ClaimsPrincipal? claims, ILogger? logger)
 	{
-		var model = Bind<DashboardModel>(data);
+		var model = Request<DashboardModel>(data);
 		// A null, zero or negative Days falls back to a 30-day window.
 		var days = model.Days is > 0 ? model.Days.Value : 30;
 		var from = DateTime.UtcNow.AddDays(-days);
@@ -59,7 +61,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 		DateTime? Deadline(Dictionary<string, object?> s) { var d = Rec.Date(s, "SubmittedOn"); return d?.AddDays(turnaroundDays); }
 		bool Overdue(Dictionary<string, object?> s) => Rec.Str(s, "Status") == "Returned" && InPeriod(Rec.Date(s, "ReturnedOn"));
 
-		var names = Lists().GetAwaiter().GetResult();
+		var names = NamesAsync().GetAwaiter().GetResult();
 		return new Dictionary<string, object?>
 		{
 			["Period"] = new Dictionary<string, object?> { ["From"] = from, ["To"] = now, ["Days"] = days },
@@ -73,10 +75,10 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 			["AssignmentsAwaitingMarking"] = submissions.Count(s => Rec.Str(s, "Status") == "Submitted"),
 			["AssignmentsOverdue"] = submissions.Count(Overdue),
 			["GbpToCreditRate"] = Rec.Dec(Settings(), "GBP_TO_CREDIT_RATE"),
-			["GrossGbp"] = Sum(periodEarnings, "GrossGbp"),
-			["CommissionGbp"] = Sum(periodEarnings, "CommissionGbp"),
-			["NetGbp"] = Sum(periodEarnings, "NetGbp"),
-			["CreditsGranted"] = Sum(periodEarnings, "CreditsGranted"),
+			["GrossGbp"] = SumColumn(periodEarnings, "GrossGbp"),
+			["CommissionGbp"] = SumColumn(periodEarnings, "CommissionGbp"),
+			["NetGbp"] = SumColumn(periodEarnings, "NetGbp"),
+			["CreditsGranted"] = SumColumn(periodEarnings, "CreditsGranted"),
 			["DailyStatus"] = Enumerable.Range(0, days + 1).Select(i =>
 			{
 				// There are days + 1 buckets, each starting at the time of day of from, not at
@@ -90,10 +92,10 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 				return new
 				{
 					Date = day.ToString("yyyy-MM-dd"),
-					Lessons = CountLessons(periodLessons.Where(b => sameDay(Rec.Date(b, "StartUtc")))),
+					Lessons = CountHeldLessons(periodLessons.Where(b => sameDay(Rec.Date(b, "StartUtc")))),
 					Essays = submissions.Count(s => sameDay(Rec.Date(s, "SubmittedOn"))),
-					GrossGbp = Sum(earned, "GrossGbp"),
-					CommissionGbp = Sum(earned, "CommissionGbp")
+					GrossGbp = SumColumn(earned, "GrossGbp"),
+					CommissionGbp = SumColumn(earned, "CommissionGbp")
 				};
 			}),
 			["TopTutors"] = periodEarnings.GroupBy(e => Rec.Id(e, "Tutor")).Select(g => new
@@ -102,8 +104,8 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 				TutorName = names.Tutor(g.Key),
 				Lessons = g.Count(e => Rec.Id(e, "Submission") == Guid.Empty),
 				Essays = g.Count(e => Rec.Id(e, "Submission") != Guid.Empty),
-				GrossGbp = Sum(g, "GrossGbp"),
-				NetGbp = Sum(g, "NetGbp")
+				GrossGbp = SumColumn(g, "GrossGbp"),
+				NetGbp = SumColumn(g, "NetGbp")
 			})
 		};
 	}

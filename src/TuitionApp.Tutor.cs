@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Dorravel.Workspace.Abstractions.Core;
 using Dorravel.Workspace.Abstractions.Providers.Database;
+using Dorravel.Workspace.App.Tuition.Constants;
 using Dorravel.Workspace.App.Tuition.Extensions;
 using Dorravel.Workspace.App.Tuition.Helpers;
 using Dorravel.Workspace.App.Tuition.Models;
@@ -25,14 +26,14 @@ namespace Dorravel.Workspace.App.Tuition
                 // IsBookable is applied on top of the query filters. The slug lookup uses the same
                 // test, so the list and the detail page agree on who is bookable.
                 List<Dictionary<string, object>> tutors = (await RowsAsync(
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS,
-                    Eq(nameof(TuitionTutor.IsPublished), true),
-                    Eq(nameof(TuitionTutor.IsActive), true)))
+                    TuitionCollections.Tutors,
+                    Eq(nameof(TuitionTutorDataModel.IsPublished), true),
+                    Eq(nameof(TuitionTutorDataModel.IsActive), true)))
                         .Where(IsBookable)
                         .ToList();
 
                 HashSet<Guid> activeSubjects = (await RowsAsync(
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_SUBJECTS,
+                    TuitionCollections.Subjects,
                     Eq(nameof(TuitionSubject.IsActive), true)))
                         .Select(s => s.Id(nameof(TuitionSubject.Id)))
                         .ToHashSet();
@@ -40,8 +41,8 @@ namespace Dorravel.Workspace.App.Tuition
                 // Only active offerings in active subjects count. That holds both for the subject
                 // filter and for the subjects shown on each tutor.
                 ILookup<Guid, Guid> subjectsByTutor = (await RowsAsync(
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_OFFERINGS,
-                    Eq(nameof(TuitionOffering.IsActive), true)))
+                    TuitionCollections.Offerings,
+                    Eq(nameof(TuitionOfferingDataModel.IsActive), true)))
                         .Where(o => activeSubjects.Contains(o.Id(nameof(TuitionOfferingDataModel.Subject))))
                         .ToLookup(
                             o => o.Id(nameof(TuitionOfferingDataModel.Tutor)),
@@ -53,9 +54,9 @@ namespace Dorravel.Workspace.App.Tuition
                 {
                     // Either a subject id or a subject slug.
                     Dictionary<string, object> match = Guid.TryParse(subject, out Guid subjectId)
-                        ? await ByIdAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_SUBJECTS, subjectId)
+                        ? await ByIdAsync(TuitionCollections.Subjects, subjectId)
                         : await RowAsync(
-                            TuitionAppTableNames.OBROVIK_APP_TUITION_SUBJECTS,
+                            TuitionCollections.Subjects,
                             Eq(nameof(TuitionSubject.Slug), subject.ToLowerInvariant()));
 
                     Guid id = match != null && match.Bool(nameof(TuitionSubject.IsActive))
@@ -92,8 +93,8 @@ namespace Dorravel.Workspace.App.Tuition
                 // as an unknown slug.
                 Dictionary<string, object> tutor = slug.Length > 0
                     ? await RowAsync(
-                        TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS,
-                        Eq(nameof(TuitionTutor.Slug), slug))
+                        TuitionCollections.Tutors,
+                        Eq(nameof(TuitionTutorDataModel.Slug), slug))
                     : null;
 
                 if (!IsBookable(tutor))
@@ -104,7 +105,7 @@ namespace Dorravel.Workspace.App.Tuition
                 }
 
                 HashSet<Guid> activeSubjects = (await RowsAsync(
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_SUBJECTS,
+                    TuitionCollections.Subjects,
                     Eq(nameof(TuitionSubject.IsActive), true)))
                         .Select(s => s.Id(nameof(TuitionSubject.Id)))
                         .ToHashSet();
@@ -112,17 +113,17 @@ namespace Dorravel.Workspace.App.Tuition
                 // Ordered by Kind text and then by price, so all Lesson offerings come before
                 // Marking ones, cheapest first within each.
                 List<Dictionary<string, object>> offerings = (await RowsAsync(
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_OFFERINGS,
+                    TuitionCollections.Offerings,
                     Eq(nameof(TuitionOfferingDataModel.Tutor), tutor.Id(nameof(TuitionTutorDataModel.Id))),
-                    Eq(nameof(TuitionOffering.IsActive), true)))
-                        .Where(o => activeSubjects.Contains(o.Id(nameof(TuitionOffering.Subject))))
-                        .OrderBy(o => o.Str(nameof(TuitionOffering.Kind)))
-                        .ThenBy(o => o.Dec(nameof(TuitionOffering.CreditPrice)))
+                    Eq(nameof(TuitionOfferingDataModel.IsActive), true)))
+                        .Where(o => activeSubjects.Contains(o.Id(nameof(TuitionOfferingDataModel.Subject))))
+                        .OrderBy(o => o.Str(nameof(TuitionOfferingDataModel.Kind)))
+                        .ThenBy(o => o.Dec(nameof(TuitionOfferingDataModel.CreditPrice)))
                         .ToList();
 
                 return Loaded(new
                 {
-                    Tutor = PublicTutor(tutor, offerings.Select(o => o.Id(nameof(TuitionOffering.Subject)))),
+                    Tutor = PublicTutor(tutor, offerings.Select(o => o.Id(nameof(TuitionOfferingDataModel.Subject)))),
                     Offerings = offerings.Select(o => OfferingShape(o, false)).ToList(),
                     SlotMinutes = await SettingIntAsync("SlotMinutes"),
                     MarkingTurnaroundDays = await SettingIntAsync("MarkingTurnaroundDays"),
@@ -139,7 +140,7 @@ namespace Dorravel.Workspace.App.Tuition
             return Run("Reading subjects", async () =>
             {
                 return Loaded(
-                    (await RowsAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_SUBJECTS,
+                    (await RowsAsync(TuitionCollections.Subjects,
                             Eq(nameof(TuitionSubject.IsActive), true)))
                         .Where(s => s.Bool(nameof(TuitionSubject.IsActive)))
                         .OrderBy(s => s.Int(nameof(TuitionSubject.SortOrder)))
@@ -167,13 +168,13 @@ namespace Dorravel.Workspace.App.Tuition
                     if (email.Length > 0)
                     {
                         // Falls back to the account's own address and keeps it.
-                        await UpdateAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS,
+                        await UpdateAsync(TuitionCollections.Tutors,
                             new() { [nameof(TuitionTutorDataModel.ContactEmail)] = email },
-                            Eq(nameof(TuitionTutor.Id), tutor.Id(nameof(TuitionTutor.Id))));
+                            Eq(nameof(TuitionTutorDataModel.Id), tutor.Id(nameof(TuitionTutorDataModel.Id))));
 
                         // Keeps the in-memory row in step with the write, so the response shows
                         // the address without a second read.
-                        tutor[nameof(TuitionTutor.ContactEmail)] = email;
+                        tutor[nameof(TuitionTutorDataModel.ContactEmail)] = email;
                     }
                 }
 
@@ -189,13 +190,13 @@ namespace Dorravel.Workspace.App.Tuition
 
                 // UserId and the slug are not settable from here.
                 Ensure(await UpdateAsync(
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS,
+                    TuitionCollections.Tutors,
                     ProfileData(Request<TutorProfileModel>(obj)),
-                    Eq(nameof(TuitionTutor.Id), tutor.Id(nameof(TuitionTutor.Id)))));
+                    Eq(nameof(TuitionTutorDataModel.Id), tutor.Id(nameof(TuitionTutorDataModel.Id)))));
 
                 // Read back so the response shows what was stored, not what was sent.
                 return Successes.SAVED.GetAPIResult(OwnTutor(await ByIdAsync(
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS, tutor.Id(nameof(TuitionTutor.Id)))));
+                    TuitionCollections.Tutors, tutor.Id(nameof(TuitionTutorDataModel.Id)))));
             });
         }
 
@@ -278,9 +279,9 @@ namespace Dorravel.Workspace.App.Tuition
                 Dictionary<string, object> tutor = await RequireOwnTutorAsync();
 
                 return Loaded(
-                    (await RowsAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_OFFERINGS,
-                            Eq(nameof(TuitionOfferingDataModel.Tutor), tutor.Id(nameof(TuitionTutor.Id)))))
-                        .OrderBy(o => o.Str(nameof(TuitionOffering.Title)), StringComparer.OrdinalIgnoreCase)
+                    (await RowsAsync(TuitionCollections.Offerings,
+                            Eq(nameof(TuitionOfferingDataModel.Tutor), tutor.Id(nameof(TuitionTutorDataModel.Id)))))
+                        .OrderBy(o => o.Str(nameof(TuitionOfferingDataModel.Title)), StringComparer.OrdinalIgnoreCase)
                         .Select(o => OfferingShape(o, true))
                         .ToList());
             });
@@ -293,7 +294,7 @@ namespace Dorravel.Workspace.App.Tuition
                 Dictionary<string, object> tutor = await RequireOwnTutorAsync();
                 SaveOfferingModel request = Request<SaveOfferingModel>(obj);
 
-                return await SaveOfferingAsync(request, tutor.Id(nameof(TuitionTutor.Id)), ownOnly: true);
+                return await SaveOfferingAsync(request, tutor.Id(nameof(TuitionTutorDataModel.Id)), ownOnly: true);
             });
         }
 
@@ -337,7 +338,7 @@ namespace Dorravel.Workspace.App.Tuition
 
             // The subject only has to exist, not be active. An offering in an inactive subject is
             // kept but hidden from the public views.
-            Dictionary<string, object> subject = await ByIdAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_SUBJECTS, request.Subject);
+            Dictionary<string, object> subject = await ByIdAsync(TuitionCollections.Subjects, request.Subject);
 
             if (subject == null)
             {
@@ -358,24 +359,24 @@ namespace Dorravel.Workspace.App.Tuition
 
             if (request.Id is Guid id && id != Guid.Empty)
             {
-                Dictionary<string, object> existing = await ByIdAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_OFFERINGS, id);
+                Dictionary<string, object> existing = await ByIdAsync(TuitionCollections.Offerings, id);
 
                 // With ownOnly false (the admin path), any existing offering may be edited. A
                 // tutor is told an offering of someone else's is simply not found.
-                if (existing == null || (ownOnly && existing.Id(nameof(TuitionOffering.Tutor)) != tutorId))
+                if (existing == null || (ownOnly && existing.Id(nameof(TuitionOfferingDataModel.Tutor)) != tutorId))
                 {
                     throw Fail(Errors.OFFERING_NOT_FOUND);
                 }
 
-                Ensure(await UpdateAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_OFFERINGS, data,
-                    Eq(nameof(TuitionOffering.Id), id)));
+                Ensure(await UpdateAsync(TuitionCollections.Offerings, data,
+                    Eq(nameof(TuitionOfferingDataModel.Id), id)));
 
                 return Successes.SAVED.GetAPIResult(new { Id = id });
             }
 
             // The tutor's existence is only checked on insert. An update has already found the
             // offering itself.
-            if (await ByIdAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS, tutorId) == null)
+            if (await ByIdAsync(TuitionCollections.Tutors, tutorId) == null)
             {
                 throw Fail(Errors.TUTOR_NOT_FOUND);
             }
@@ -384,7 +385,7 @@ namespace Dorravel.Workspace.App.Tuition
             // never move it to another tutor, even from the admin path.
             data[nameof(TuitionOfferingDataModel.Tutor)] = tutorId;
 
-            Ensure(await InsertAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_OFFERINGS, data));
+            Ensure(await InsertAsync(TuitionCollections.Offerings, data));
 
             // Unlike an update, a create returns no id.
             return Successes.SAVED.GetAPIResult();
@@ -404,8 +405,8 @@ namespace Dorravel.Workspace.App.Tuition
             return Run("Reading tutors", async () =>
             {
                 return Loaded(
-                    (await RowsAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS))
-                        .OrderBy(t => t.Str(nameof(TuitionTutor.DisplayName)), StringComparer.OrdinalIgnoreCase)
+                    (await RowsAsync(TuitionCollections.Tutors))
+                        .OrderBy(t => t.Str(nameof(TuitionTutorDataModel.DisplayName)), StringComparer.OrdinalIgnoreCase)
                         .Select(AdminTutor)
                         .ToList());
             });
@@ -442,14 +443,14 @@ namespace Dorravel.Workspace.App.Tuition
 
                 // A slug may not change hands. Excluding the record being edited
                 // is what lets an unchanged slug save at all.
-                Dictionary<string, object> sameSlug = await RowAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS,
-                    Eq(nameof(TuitionTutor.Slug), slug));
+                Dictionary<string, object> sameSlug = await RowAsync(TuitionCollections.Tutors,
+                    Eq(nameof(TuitionTutorDataModel.Slug), slug));
 
                 // sameSlug is looked up before the branch because both the update and the create
                 // paths rule on it.
                 if (request.Id is Guid id && id != Guid.Empty)
                 {
-                    Dictionary<string, object> existing = await ByIdAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS, id);
+                    Dictionary<string, object> existing = await ByIdAsync(TuitionCollections.Tutors, id);
 
                     if (existing == null)
                     {
@@ -458,17 +459,17 @@ namespace Dorravel.Workspace.App.Tuition
 
                     // Excluding the record being edited is what lets an unchanged slug save at
                     // all.
-                    if (sameSlug != null && sameSlug.Id(nameof(TuitionTutor.Id)) != id)
+                    if (sameSlug != null && sameSlug.Id(nameof(TuitionTutorDataModel.Id)) != id)
                     {
                         throw Fail(Errors.SLUG_TAKEN);
                     }
 
                     // UserId stays whatever it was.
-                    Ensure(await UpdateAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS, data,
-                        Eq(nameof(TuitionTutor.Id), id)), Errors.SLUG_TAKEN);
+                    Ensure(await UpdateAsync(TuitionCollections.Tutors, data,
+                        Eq(nameof(TuitionTutorDataModel.Id), id)), Errors.SLUG_TAKEN);
 
                     return Successes.SAVED.GetAPIResult(AdminTutor(await ByIdAsync(
-                        TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS, id)));
+                        TuitionCollections.Tutors, id)));
                 }
 
                 // UserId is only required, and only written, when creating.
@@ -485,21 +486,21 @@ namespace Dorravel.Workspace.App.Tuition
                 }
 
                 // One tutor record per user, not just per slug.
-                if (await RowAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS,
-                        Eq(nameof(TuitionTutor.UserId), request.UserId)) != null)
+                if (await RowAsync(TuitionCollections.Tutors,
+                        Eq(nameof(TuitionTutorDataModel.UserId), request.UserId)) != null)
                 {
                     throw Fail(Errors.USER_ALREADY_TUTOR);
                 }
 
                 data[nameof(TuitionTutorDataModel.UserId)] = request.UserId;
 
-                Ensure(await InsertAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS, data),
+                Ensure(await InsertAsync(TuitionCollections.Tutors, data),
                     Errors.USER_ALREADY_TUTOR);
 
                 // InsertAsync yields no id, so the new row is read back by slug. The slug was just
                 // checked to be free, so this finds the new row.
-                Dictionary<string, object> saved = await RowAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS,
-                    Eq(nameof(TuitionTutor.Slug), slug));
+                Dictionary<string, object> saved = await RowAsync(TuitionCollections.Tutors,
+                    Eq(nameof(TuitionTutorDataModel.Slug), slug));
 
                 return Successes.SAVED.GetAPIResult(AdminTutor(saved));
             });
@@ -515,7 +516,7 @@ namespace Dorravel.Workspace.App.Tuition
             {
                 Guid id = Request<IdModel>(obj).Id;
 
-                if (await ByIdAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS, id) == null)
+                if (await ByIdAsync(TuitionCollections.Tutors, id) == null)
                 {
                     throw Fail(Errors.TUTOR_NOT_FOUND);
                 }
@@ -524,10 +525,10 @@ namespace Dorravel.Workspace.App.Tuition
                 // leaves the tutor and its setup untouched.
                 foreach (string table in new[]
                 {
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_BOOKINGS,
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_SUBMISSIONS,
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_EARNINGS,
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_PAYOUTS
+                    TuitionCollections.Bookings,
+                    TuitionCollections.Submissions,
+                    TuitionCollections.Earnings,
+                    TuitionCollections.Payouts
                 })
                 {
                     // All four tables are queried through a column named Tutor. Any table added to
@@ -541,9 +542,9 @@ namespace Dorravel.Workspace.App.Tuition
                 // What is left over is the tutor's own setup.
                 foreach (string table in new[]
                 {
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_AVAILABILITY_RULES,
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_AVAILABILITY_EXCEPTIONS,
-                    TuitionAppTableNames.OBROVIK_APP_TUITION_OFFERINGS
+                    TuitionCollections.AvailabilityRules,
+                    TuitionCollections.AvailabilityExceptions,
+                    TuitionCollections.Offerings
                 })
                 {
                     // The tutor's own setup is removed before the tutor row, so no availability
@@ -551,8 +552,8 @@ namespace Dorravel.Workspace.App.Tuition
                     Ensure(await DeleteAsync(table, Eq(nameof(TuitionAvailabilityRule.Tutor), id)));
                 }
 
-                Ensure(await DeleteAsync(TuitionAppTableNames.OBROVIK_APP_TUITION_TUTORS,
-                    Eq(nameof(TuitionTutor.Id), id)));
+                Ensure(await DeleteAsync(TuitionCollections.Tutors,
+                    Eq(nameof(TuitionTutorDataModel.Id), id)));
 
                 return Successes.DELETED.GetAPIResult();
             });

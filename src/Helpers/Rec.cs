@@ -53,20 +53,20 @@ internal static class Rec
 	/// <summary>
 	/// Formatting uses the invariant culture, so 1.5 is never written as "1,5".
 	/// </summary>
-	public static string Str(Dictionary<string, object?> row, string key) => Raw(row, key) switch { string s => s, IFormattable f => f.ToString(null, CultureInfo.InvariantCulture), null => "", var o => o.ToString() ?? "" };
+	public static string Str(this Dictionary<string, object?> row, string key) => Raw(row, key) switch { string s => s, IFormattable f => f.ToString(null, CultureInfo.InvariantCulture), null => "", var o => o.ToString() ?? "" };
 	/// <summary>
 	/// A nested object is read through its own "Id" field. Anything unparseable gives Guid.Empty.
 	/// </summary>
-	public static Guid Id(Dictionary<string, object?> row, string key = "Id") => Raw(row, key) switch { null => Guid.Empty, Guid g => g, string s when Guid.TryParse(s, out var g) => g, var other => Row(other) is { } nested ? Id(nested) : Guid.TryParse(other.ToString(), out var parsed) ? parsed : Guid.Empty };
-	public static decimal Dec(Dictionary<string, object?> row, string key) => Raw(row, key) switch { null => 0m, decimal d => d, double d => (decimal)d, float f => (decimal)f, int i => i, long l => l, var o => decimal.TryParse(o.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : 0m };
+	public static Guid Id(this Dictionary<string, object?> row, string key = "Id") => Raw(row, key) switch { null => Guid.Empty, Guid g => g, string s when Guid.TryParse(s, out var g) => g, var other => Row(other) is { } nested ? Id(nested) : Guid.TryParse(other.ToString(), out var parsed) ? parsed : Guid.Empty };
+	public static decimal Dec(this Dictionary<string, object?> row, string key) => Raw(row, key) switch { null => 0m, decimal d => d, double d => (decimal)d, float f => (decimal)f, int i => i, long l => l, var o => decimal.TryParse(o.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : 0m };
 	/// <summary>
 	/// Math.Round uses banker's rounding: 2.5 becomes 2 and 3.5 becomes 4.
 	/// </summary>
-	public static int Int(Dictionary<string, object?> row, string key) => (int)Math.Round(Dec(row, key));
-	public static bool Bool(Dictionary<string, object?> row, string key) => Raw(row, key) switch { null => false, bool b => b, var o => bool.TryParse(o.ToString(), out var b) && b };
+	public static int Int(this Dictionary<string, object?> row, string key) => (int)Math.Round(Dec(row, key));
+	public static bool Bool(this Dictionary<string, object?> row, string key) => Raw(row, key) switch { null => false, bool b => b, var o => bool.TryParse(o.ToString(), out var b) && b };
 	/// <summary>
 	/// Unspecified times and strings without an offset are taken as UTC.
 	/// </summary>
-	public static DateTime? Date(Dictionary<string, object?> row, string key) => Raw(row, key) switch { null => null, DateTime d => Utc(d), DateTimeOffset o => o.UtcDateTime, var o => DateTime.TryParse(o.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var d) ? d : null };
-	public static DateTime Utc(DateTime value) => value.Kind switch { DateTimeKind.Utc => value, DateTimeKind.Local => value.ToUniversalTime(), _ => DateTime.SpecifyKind(value, DateTimeKind.Utc) };
+	public static DateTime? Date(this Dictionary<string, object?> row, string key) => Raw(row, key) switch { null => null, DateTime d => Utc(d), DateTimeOffset o => o.UtcDateTime, var o => DateTime.TryParse(o.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var d) ? d : null };
+	public static DateTime Utc(this DateTime value) => value.Kind switch { DateTimeKind.Utc => value, DateTimeKind.Local => value.ToUniversalTime(), _ => DateTime.SpecifyKind(value, DateTimeKind.Utc) };
 }

@@ -72,3 +72,46 @@ public class EarningsReportModel { public Guid? Tutor { get; set; } public DateT
 public class CreatePayoutModel { public Guid Tutor { get; set; } public DateTime PeriodTo { get; set; } public DateTime PaidOn { get; set; } public string? BankReference { get; set; } public string? Notes { get; set; } }
 public class GrantCreditsModel { public Guid User { get; set; } public decimal Amount { get; set; } public string? Reason { get; set; } }
 public class UpdateSettingModel { public string? Key { get; set; } public string? Value { get; set; } }
+
+/// <summary>
+/// Stored row shapes; the code names their columns through nameof.
+/// </summary>
+public class TuitionTutorDataModel
+{
+	public Guid Id { get; set; }
+	public Guid UserId { get; set; }
+	public string? Slug { get; set; }
+	public string? DisplayName { get; set; }
+	public string? Headline { get; set; }
+	public string? Bio { get; set; }
+	public string? Credentials { get; set; }
+	public Guid? ProfilePictureId { get; set; }
+	public Guid? IntroVideoId { get; set; }
+	public string? Timezone { get; set; }
+	public string? MeetingUrl { get; set; }
+	public string? ContactEmail { get; set; }
+	public decimal CommissionPercent { get; set; }
+	public bool IsPublished { get; set; }
+	public bool IsActive { get; set; }
+}
+
+public class TuitionOfferingDataModel
+{
+	public Guid Id { get; set; }
+	public Guid Tutor { get; set; }
+	public Guid Subject { get; set; }
+	public string? Kind { get; set; }
+	public string? Title { get; set; }
+	public string? Description { get; set; }
+	public int DurationMinutes { get; set; }
+	public decimal CreditPrice { get; set; }
+	public bool IsTrial { get; set; }
+	public bool IsActive { get; set; }
+}
+
+public class TuitionSubject { public Guid Id { get; set; } public string? Name { get; set; } public string? Slug { get; set; } public int SortOrder { get; set; } public bool IsActive { get; set; } }
+public class TuitionBooking { public Guid Tutor { get; set; } }
+public class TuitionAvailabilityRule { public Guid Tutor { get; set; } }
+
+/// <summary>One tutor's line in the dashboard's top tutors.</summary>
+public record TutorEarningsRow(Guid Tutor, string TutorName, int Lessons, int Essays, decimal GrossGbp, decimal CommissionGbp);
