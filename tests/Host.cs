@@ -20,6 +20,9 @@ public sealed class Host
     /// <summary>The first app of the process: the only one whose constructor registers the recurring job.</summary>
     public static readonly Host First = CreateMarket().GetAwaiter().GetResult();
 
+    // Makes the type initialise before any app is created, so First's app is the first one.
+    static Host() { }
+
     public WorkspaceHost Workspace { get; } = new();
     public TuitionApp App { get; }
     public DateTime Now { get; set; } = new(2030, 1, 1, 8, 0, 0, DateTimeKind.Utc);
