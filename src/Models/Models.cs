@@ -74,22 +74,13 @@ public class GrantCreditsModel { public Guid User { get; set; } public decimal A
 public class UpdateSettingModel { public string? Key { get; set; } public string? Value { get; set; } }
 
 /// <summary>
-/// Stored row shapes; the code names their columns through nameof.
+/// Stored row shapes; the code names their columns through nameof. A tutor row holds the profile and these.
 /// </summary>
-public class TuitionTutorDataModel
+public class TuitionTutorDataModel : TutorProfileModel
 {
 	public Guid Id { get; set; }
 	public Guid UserId { get; set; }
 	public string? Slug { get; set; }
-	public string? DisplayName { get; set; }
-	public string? Headline { get; set; }
-	public string? Bio { get; set; }
-	public string? Credentials { get; set; }
-	public Guid? ProfilePictureId { get; set; }
-	public Guid? IntroVideoId { get; set; }
-	public string? Timezone { get; set; }
-	public string? MeetingUrl { get; set; }
-	public string? ContactEmail { get; set; }
 	public decimal CommissionPercent { get; set; }
 	public bool IsPublished { get; set; }
 	public bool IsActive { get; set; }
