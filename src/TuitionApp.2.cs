@@ -375,15 +375,21 @@ public partial class TuitionApp
             // clean error rather than a lesson with holes in it
             var toAdd = newSlots.Except(oldSlots).ToList();
 
-            if (!await TryInsertSlotsAsync(bookingId, tutorId, toAdd))
+            var held = false;
+            try
+            {
+                held = await TryInsertSlotsAsync(bookingId, tutorId, toAdd);
+            }
+            finally
             {
                 // Each delete is filtered by this booking's id. Only the slots this booking
-                // inserted before the clash are removed, and the slot that clashed stays with the
-                // booking that holds it.
-                foreach (var slot in toAdd) await DeleteAsync("HWS_APP_TUITION_BOOKING_SLOTS", Eq(BookingSlotColumns.Booking, bookingId), Eq(BookingSlotColumns.SlotKey, SlotCalculator.SlotKey(tutorId, slot)));
-
-                throw Fail(Errors.SLOT_TAKEN);
+                // inserted before the clash or the failed write are removed, and the slot that
+                // clashed stays with the booking that holds it.
+                if (!held)
+                    foreach (var slot in toAdd) await DeleteAsync("HWS_APP_TUITION_BOOKING_SLOTS", Eq(BookingSlotColumns.Booking, bookingId), Eq(BookingSlotColumns.SlotKey, SlotCalculator.SlotKey(tutorId, slot)));
             }
+
+            if (!held) throw Fail(Errors.SLOT_TAKEN);
 
             // Old slots are released only after every new one is held. A failure above leaves the
             // booking on its old time with all its old slots.

@@ -248,8 +248,13 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
         // case where every conditional update missed.
         if (amount <= 0)
         {
-            // Every line lost the race. An empty payout is removed rather than
-            // left standing as a zero-value obligation that looks settled.
+            // Every line lost the race, or the attached lines net to nothing. The attached lines
+            // go back to Payable, and the empty payout is removed rather than left standing as a
+            // zero-value obligation that looks settled.
+            Ensure(await UpdateAsync(
+                "HWS_APP_TUITION_EARNINGS",
+                new Dictionary<string, object?> { ["Status"] = "Payable", ["Payout"] = null },
+                Eq("Payout", payoutId)));
             await DeleteAsync("HWS_APP_TUITION_PAYOUTS", Eq("Id", payoutId));
             throw Fail(Errors.NOTHING_TO_PAY);
         }

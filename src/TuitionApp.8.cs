@@ -59,7 +59,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 		bool Disputing(Dictionary<string, object?> b) => InPeriod(Rec.Date(b, "CancelledOn")) && (Rec.Str(b, "Status") == "CancelledByStudent" || Rec.Str(b, "Status") == "CancelledByTutor");
 		bool Upcoming(Dictionary<string, object?> b) => Rec.Str(b, "Status") == "Confirmed" && Rec.Date(b, "StartUtc") > now;
 		DateTime? Deadline(Dictionary<string, object?> s) { var d = Rec.Date(s, "SubmittedOn"); return d?.AddDays(turnaroundDays); }
-		bool Overdue(Dictionary<string, object?> s) => Rec.Str(s, "Status") == "Returned" && InPeriod(Rec.Date(s, "ReturnedOn"));
+		bool Overdue(Dictionary<string, object?> s) => Rec.Str(s, "Status") == "Submitted" && Deadline(s) < now;
 
 		var names = NamesAsync().GetAwaiter().GetResult();
 		return new Dictionary<string, object?>

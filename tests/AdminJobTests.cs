@@ -211,6 +211,22 @@ public class AdminJobTests
     }
 
     [Fact]
+    public async Task AdminCreatePayout_with_nothing_net_to_pay_leaves_the_lines_payable()
+    {
+        var host = await Host.CreateMarket();
+        await host.Ok(Host.Admin, "HWS_APP_TUITION_ADMIN_SAVE_TUTOR", new
+        {
+            Id = host.Tutor, Slug = "ada", DisplayName = "Ada Tutor", Timezone = "Europe/London",
+            ContactEmail = "ada@example.com", CommissionPercent = 100m, IsPublished = true, IsActive = true,
+        });
+        await Returned(host);
+
+        Assert.Equal("HWS_APP_TUITION_NOTHING_TO_PAY", await host.Error(Host.Admin, "HWS_APP_TUITION_ADMIN_CREATE_PAYOUT", new { Tutor = host.Tutor, PeriodTo = host.Now, PaidOn = host.Now }));
+        Assert.Equal(("Payable", Guid.Empty), (host.Rows("EARNINGS").Single().Str("Status"), host.Rows("EARNINGS").Single().Id("Payout")));
+        Assert.Empty(host.Rows("PAYOUTS"));
+    }
+
+    [Fact]
     public async Task AdminGetPayouts_lists_the_register()
     {
         var host = await Host.CreateMarket();
