@@ -1,290 +1,558 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 using Dorravel.Workspace.Abstractions.Core;
-using Dorravel.Workspace.Abstractions.Email;
-using Dorravel.Workspace.Abstractions.Media;
-using Dorravel.Workspace.Abstractions.Platform;
+using Dorravel.Workspace.Abstractions.Providers.Authentication;
 using Dorravel.Workspace.Abstractions.Providers.Database;
+using Dorravel.Workspace.App.Tuition.Constants;
 using Dorravel.Workspace.App.Tuition.Extensions;
 using Dorravel.Workspace.App.Tuition.Helpers;
 using Dorravel.Workspace.App.Tuition.Interfaces;
 using Dorravel.Workspace.App.Tuition.Models;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 
 namespace Dorravel.Workspace.App.Tuition
 {
+    // ============================================================
+    // TUITION - lessons and bookings of the tutoring marketplace.
+    //
+    // Install, update and uninstall manage the app's collections.
+    // Every operation returns an APIResult: a known failure is a typed
+    // error code from the app's error set, anything unexpected is
+    // logged and returned as a generic error.
+    // ============================================================
     public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
     {
-        private const int MaxSlotRangeDays = 31;
-        private const int ProblemReportDays = 14;
-
-        private readonly IComponentContext   _componentContext;
-        private readonly IHttpContextAccessor _httpContextAccessor;
-        private readonly ILogger<TuitionApp> _logger;
-
-        private const int DashboardListSize = 6;
-        private const string IsolationReason = "Platform-wide tuition data, not owned by any organization";
-
-        private const string ScheduledJobName  = "HWS_APP_TUITION_RUN_SCHEDULED_WORK";
-        private const string ScheduledJobCron  = "*/10 * * * *";
-        private const int JobRegistrationAttempts = 20;
         /// <summary>
-        /// This field is static, so it is shared by every TuitionApp instance in the process.
+        /// Clock for schedule checks. Tests may substitute it; otherwise
+        /// the operations read the wall clock.
         /// </summary>
-        private static int _jobRegistrationStarted;
-        private Dictionary<string, string> _settingsCache;
-        private DateTime _settingsCachedAt;
-
-        private const string MediaGetById = "HWS_PROVIDER_MEDIA_GET_MEDIA_BY_ID";
+        internal Func<DateTime> UtcNow { get; set; } = () => DateTime.UtcNow;
 
         /// <summary>
-        /// Open lesson starts for one tutor and offering within [fromUtc, toUtc]. ignoreBooking
-        /// leaves that booking's own slots out of the taken set, so its current times can be
-        /// offered again.
+        /// Gate for the scheduled work.
         /// </summary>
-        private async Task<List<DateTime>> OpenStartsAsync(Dictionary<string, object> tutor, Dictionary<string, object> offering, DateTime fromUtc, DateTime toUtc, Guid? ignoreBooking = null)
+        private readonly SemaphoreSlim _scheduledWorkGate = new(1, 1);
+
+        public TuitionApp(IComponentContext componentContext,
+            IHttpContextAccessor httpContextAccessor,
+            ILogger<TuitionApp> logger)
         {
-            var tutorId = tutor.Id("Id");
-            var zone = SlotCalculator.FindTimeZone(tutor.Str("Timezone")) ?? throw Fail(Errors.TIMEZONE_INVALID);
-            var slotMinutes = await SettingIntAsync("SlotMinutes");
-            var now = UtcNow();
-            var rules = new List<AvailabilityRule>();
-            // Rules whose start or end time does not parse are skipped rather than failing the
-            // whole read.
-            foreach (var row in await RowsAsync("HWS_APP_TUITION_AVAILABILITY_RULES", Eq("Tutor", tutorId)))
-                if (SlotCalculator.TryParseTime(row.Str("StartTime"), out var start) && SlotCalculator.TryParseTime(row.Str("EndTime"), out var end))
-                    rules.Add(new AvailabilityRule(row.Int("Weekday"), start, end));
-            // Exceptions missing either bound are dropped. Kind "Extra" adds time, and any other
-            // kind is passed as non-extra.
-            var exceptions = (await RowsAsync("HWS_APP_TUITION_AVAILABILITY_EXCEPTIONS", Eq("Tutor", tutorId)))
-                .Where(row => row.Date("StartUtc").HasValue && row.Date("EndUtc").HasValue)
-                .Select(row => new AvailabilityException(row.Date("StartUtc").Value, row.Date("EndUtc").Value, row.Str("Kind") == "Extra"))
-                .ToList();
-            // Slot rows without a start are ignored. The set removes duplicate starts.
-            var booked = (await RowsAsync("HWS_APP_TUITION_BOOKING_SLOTS", Eq("Tutor", tutorId)))
-                .Where(row => !ignoreBooking.HasValue || row.Id("Booking") != ignoreBooking.Value)
-                .Select(row => row.Date("SlotStartUtc")).Where(start => start.HasValue).Select(start => start.Value).ToHashSet();
-            // Notice and look-ahead become absolute UTC limits. For example, with 24 notice hours
-            // and 60 ahead days at 10:00, the earliest start is 10:00 tomorrow and the latest is
-            // 60 days out.
-            return SlotCalculator.OpenStarts(zone, rules, exceptions, booked, slotMinutes, offering.Int("DurationMinutes"), fromUtc, toUtc,
-                now.AddHours(await SettingIntAsync("MinBookingNoticeHours")),
-                now.AddDays(await SettingIntAsync("MaxBookingAheadDays")));
+            _componentContext = componentContext
+                ?? throw new InvalidOperationException(
+                    "ComponentContext must be provided via factory in TuitionApp");
+            _httpContextAccessor = httpContextAccessor;
+            _logger = logger;
+            StartScheduledJobRegistration();
         }
 
-        /// <summary>
-        /// An inactive offering, a wrong kind, or a tutor who is not bookable all raise the same
-        /// not-found error.
-        /// </summary>
-        private async Task<(Dictionary<string, object> Offering, Dictionary<string, object> Tutor)> BookableOfferingAsync(Guid offeringId, string kind)
+        public override string GetCode() => "HWS_APP_TUITION";
+
+        public override void Load()
         {
-            var offering = await ByIdAsync("HWS_APP_TUITION_OFFERINGS", offeringId);
-            if (offering == null || !offering.Bool("IsActive") || offering.Str("Kind") != kind) throw Fail(Errors.OFFERING_NOT_FOUND);
-            var tutor = await ByIdAsync("HWS_APP_TUITION_TUTORS", offering.Id("Tutor"));
-            if (!IsBookable(tutor)) throw Fail(Errors.OFFERING_NOT_FOUND);
-            return (offering, tutor);
+            Status = SuccessCodes.Get().DorravelWorkspace().COMPONENT_LOADED.GetAPIResult();
         }
 
-        public Task<APIResult> GetTutorOpenSlots(object obj) => Run("Reading open slots", async () =>
+        public override APIResult SaveConfiguration(Dictionary<string, object> configs)
         {
-            var request = Request<GetOpenSlotsModel>(obj);
-            var from = request.FromUtc.Utc();
-            var to = request.ToUtc.Utc();
-            // The range must be non-empty and at most 31 days. From the 1st 00:00 to the 1st plus
-            // 31 days is accepted, and anything longer is rejected.
-            if (to <= from || to - from > TimeSpan.FromDays(MaxSlotRangeDays)) throw Fail(Errors.RANGE_INVALID);
-            var (offering, tutor) = await BookableOfferingAsync(request.Offering, "Lesson");
-            // Guid.Empty skips the tutor check. A mismatch reports the offering as not found.
-            if (request.Tutor != Guid.Empty && request.Tutor != tutor.Id("Id")) throw Fail(Errors.OFFERING_NOT_FOUND);
-            var tutorId = tutor.Id("Id");
-            var offeringId = offering.Id("Id");
-            var timezone = tutor.Str("Timezone");
-            var slotMinutes = await SettingIntAsync("SlotMinutes");
-            var durationMinutes = offering.Int("DurationMinutes");
-            var starts = await OpenStartsAsync(tutor, offering, from, to);
-            return Loaded(new { Tutor = tutorId, Offering = offeringId, TutorTimezone = timezone, SlotMinutes = slotMinutes, DurationMinutes = durationMinutes, Starts = starts });
-        });
+            return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();
+        }
 
-        public Task<APIResult> GetTutorOwnAvailability(object obj) => Run("Reading availability", async () =>
+        public override async Task<APIResult> Install(HWSInstallationPhase phase,
+            IComponentContext componentContext,
+            Dictionary<string, object>? user = null)
         {
-            var tutor = await RequireOwnTutorAsync();
-            var tutorId = tutor.Id("Id");
-            // Exceptions that ended more than a day ago are hidden. A missing end counts as
-            // DateTime.MinValue, so it is hidden too.
-            var cutoff = UtcNow().AddDays(-1);
-            var timezone = tutor.Str("Timezone");
-            var slotMinutes = await SettingIntAsync("SlotMinutes");
-            var ruleRows = await RowsAsync("HWS_APP_TUITION_AVAILABILITY_RULES", Eq("Tutor", tutorId));
-            var rules = ruleRows.OrderBy(r => r.Int("Weekday")).ThenBy(r => r.Str("StartTime"))
-                .Select(r => new { Weekday = r.Int("Weekday"), StartTime = r.Str("StartTime"), EndTime = r.Str("EndTime") }).ToList();
-            var exceptionRows = await RowsAsync("HWS_APP_TUITION_AVAILABILITY_EXCEPTIONS", Eq("Tutor", tutorId));
-            var exceptions = exceptionRows.Where(e => (e.Date("EndUtc") ?? DateTime.MinValue) >= cutoff)
-                .OrderBy(e => e.Date("StartUtc"))
-                .Select(e => new { Id = e.Id("Id"), StartUtc = e.Date("StartUtc"), EndUtc = e.Date("EndUtc"), Kind = e.Str("Kind"), Note = e.Str("Note") }).ToList();
-            return Loaded(new { Timezone = timezone, SlotMinutes = slotMinutes, Rules = rules, Exceptions = exceptions });
-        });
-
-        public Task<APIResult> SetTutorOwnAvailability(object obj) => Run("Saving availability", async () =>
-        {
-            var tutorId = (await RequireOwnTutorAsync()).Id("Id");
-            var rules = Request<SetAvailabilityModel>(obj).Rules ?? new List<AvailabilityRuleModel>();
-            // Oversized lists are rejected before any row is parsed.
-            if (rules.Count > 70) throw Fail(Errors.INVALID_REQUEST_DATA, "Rules");
-            var parsed = new List<(int WeekDay, TimeSpan Start, TimeSpan End)>();
-            foreach (var rule in rules)
+            try
             {
-                if (rule.Weekday < 0 || rule.Weekday > 6 || !SlotCalculator.TryParseTime(rule.StartTime, out var start)
-                    || !SlotCalculator.TryParseTime(rule.EndTime, out var end) || end <= start)
-                    throw Fail(Errors.INVALID_REQUEST_DATA, "Rules");
-                // Ranges are treated as half-open. On one weekday, 09:00–12:00 and 12:00–14:00 may
-                // coexist, but 09:00–12:00 and 11:00–13:00, or an exact duplicate, are rejected.
-                if (parsed.Any(other => other.WeekDay == rule.Weekday && start < other.End && end > other.Start))
-                    throw Fail(Errors.INVALID_REQUEST_DATA, "Rules");
-                parsed.Add((rule.Weekday, start, end));
-            }
-            // Every rule is validated before this delete, so a rejected request leaves the stored
-            // rules unchanged. The new list then replaces the old one completely.
-            Ensure(await DeleteAsync("HWS_APP_TUITION_AVAILABILITY_RULES", Eq("Tutor", tutorId)));
-            foreach (var (weekDay, start, end) in parsed)
-                Ensure(await InsertAsync("HWS_APP_TUITION_AVAILABILITY_RULES", new Dictionary<string, object>
+                if (phase == HWSInstallationPhase.PreInstall)
+                    return SuccessCodes.Get().DorravelWorkspace().PRE_INSTALLED.GetAPIResult();
+
+                if (phase == HWSInstallationPhase.Schema)
                 {
-                    ["Tutor"] = tutorId,
-                    ["Weekday"] = weekDay,
-                    ["StartTime"] = FormatTime(start),
-                    ["EndTime"] = FormatTime(end)
-                }));
-            return Successes.SAVED.GetAPIResult();
-        });
+                    foreach (var collection in TuitionCollections.InstallOrder)
+                    {
+                        var schemaResult = await componentContext.Actions.RunAction(
+                            new DorravelWorkspaceComponentActionRequest
+                            {
+                                Action = Actions.Get().Provider().Database()
+                                    .CreateCollectionUsingDefinitionFileObject,
+                                Data = new CreateCollectionUsingDefinitionFileObjectModel
+                                {
+                                    CollectionDefinition =
+                                        _componentContext.Storage.ReadFileFromInstallation(
+                                            $"{collection}.json")
+                                }
+                            });
+                        if (!schemaResult.Success)
+                            return schemaResult;
+                    }
+                    return SuccessCodes.Get().DorravelWorkspace().SCHEMA_INSTALLED.GetAPIResult();
+                }
 
-        /// <summary>
-        /// TotalHours keeps whole days in the hour part. Nine and a half hours gives "09:30", and a
-        /// full day gives "24:00" rather than "00:00".
-        /// </summary>
-        private static string FormatTime(TimeSpan time) => $"{(int)time.TotalHours:00}:{time.Minutes:00}";
+                if (phase == HWSInstallationPhase.Data)
+                {
+                    foreach (var collection in TuitionCollections.InstallOrder)
+                    {
+                        var metaResult = await componentContext.Actions.RunAction(
+                            new DorravelWorkspaceComponentActionRequest
+                            {
+                                Action = Actions.Get().Provider().Database()
+                                    .InsertCollectionInformation,
+                                Data = new InsertCollectionInformationModel
+                                {
+                                    CollectionDefinition =
+                                        _componentContext.Storage.ReadFileFromInstallation(
+                                            $"{collection}.json")
+                                }
+                            });
+                        if (!metaResult.Success)
+                            return metaResult;
+                    }
 
-        public Task<APIResult> AddTutorOwnException(object obj) => Run("Adding an exception", async () =>
-        {
-            var tutor = await RequireOwnTutorAsync();
-            var request = Request<AddExceptionModel>(obj);
-            var start = request.StartUtc.Utc();
-            var end = request.EndUtc.Utc();
-            // The match is exact and case-sensitive. Any other value becomes empty and is
-            // rejected.
-            var kind = request.Kind == "Extra" ? "Extra" : request.Kind == "Blocked" ? "Blocked" : "";
-            if (kind.Length == 0) throw Fail(Errors.INVALID_REQUEST_DATA, "Kind");
-            // An exception may already have started as long as it ends in the future. It may span
-            // at most 366 days.
-            if (end <= start || end - start > TimeSpan.FromDays(366) || end <= UtcNow()) throw Fail(Errors.RANGE_INVALID);
-            var note = (request.Note ?? "").Trim();
-            Ensure(await InsertAsync("HWS_APP_TUITION_AVAILABILITY_EXCEPTIONS", new Dictionary<string, object>
+                    await SeedSettingsAsync();
+                    return SuccessCodes.Get().DorravelWorkspace().DATA_PHASE_COMPLETED.GetAPIResult();
+                }
+
+                return SuccessCodes.Get().DorravelWorkspace().COMPONENT_INSTALLED.GetAPIResult();
+            }
+            catch (Exception ex)
             {
-                ["Tutor"] = tutor.Id("Id"),
-                ["StartUtc"] = start,
-                ["EndUtc"] = end,
-                ["Kind"] = kind,
-                ["Note"] = note.Length > 200 ? note.Substring(0, 200) : note
-            }));
-            return Successes.SAVED.GetAPIResult();
-        });
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult($"Install failed: {ex.Message}");
+            }
+        }
 
-        public Task<APIResult> DeleteTutorOwnException(object obj) => Run("Deleting an exception", async () =>
+        public override async Task<APIResult> InstallUpdate(IComponentContext componentContext,
+            string? currentVersion = null,
+            string? targetVersion = null)
         {
-            var tutor = await RequireOwnTutorAsync();
-            var id = Request<IdModel>(obj).Id;
-            var row = await ByIdAsync("HWS_APP_TUITION_AVAILABILITY_EXCEPTIONS", id);
-            // Missing rows and rows owned by another tutor give the same error. The delete also
-            // filters by tutor.
-            if (row == null || row.Id("Tutor") != tutor.Id("Id")) throw Fail(Errors.EXCEPTION_NOT_FOUND);
-            Ensure(await DeleteAsync("HWS_APP_TUITION_AVAILABILITY_EXCEPTIONS", Eq("Id", id), Eq("Tutor", tutor.Id("Id"))));
-            return Successes.DELETED.GetAPIResult();
-        });
+            // Collections a newer version added are created in place. CREATE
+            // only - existing collections are never modified, so this is safe
+            // to run on every project and for every upward version step.
+            try
+            {
+                var created = await EnsureCollectionsAsync(componentContext);
+                if (!created.Success)
+                    return created;
+            }
+            catch (Exception ex)
+            {
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult(
+                    $"Update failed creating collections: {ex.Message}");
+            }
 
-        /// <summary>
-        /// Student view. The free-cancellation deadline is the start minus the given hours. A 15:00
-        /// start with 24 hours gives 15:00 the day before, and it is null when the start is
-        /// missing.
-        /// </summary>
-        private static object StudentBooking(Dictionary<string, object> b, Names names, int freeCancellationHours) => new
-        {
-            Id = b.Id("Id"),
-            Tutor = b.Id("Tutor"),
-            TutorName = names.Tutor(b.Id("Tutor")),
-            TutorSlug = names.TutorSlug(b.Id("Tutor")),
-            Offering = b.Id("Offering"),
-            OfferingTitle = names.Offering(b.Id("Offering")),
-            StartUtc = b.Date("StartUtc"),
-            EndUtc = b.Date("EndUtc"),
-            Status = b.Str("Status"),
-            CreditsCharged = b.Dec("CreditsCharged"),
-            CreditsRefunded = b.Dec("CreditsRefunded"),
-            IsTrial = b.Bool("IsTrial"),
-            MeetingUrl = b.Str("MeetingUrl"),
-            StudentTimezone = b.Str("StudentTimezone"),
-            StudentNote = b.Str("StudentNote"),
-            ProblemReport = b.Str("ProblemReport"),
-            CancelledOn = b.Date("CancelledOn"),
-            FreeCancellationUntilUtc = b.Date("StartUtc")?.AddHours(-freeCancellationHours)
-        };
+            // Declare the app's tables to the workspace, ahead of the settings
+            // seed, which can fail.
+            await DeclareIsolationAsync(componentContext);
+
+            try
+            {
+                // An update never replays the fresh-install seed, so the
+                // settings are seeded here as well.
+                await SeedSettingsAsync();
+            }
+            catch (Exception ex)
+            {
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult($"Update failed: {ex.Message}");
+            }
+
+            return SuccessCodes.Get().DorravelWorkspace().COMPONENT_INSTALLED.GetAPIResult();
+        }
 
         /// <summary>
-        /// Tutor view. It leaves out the student id and email, refunds and commission.
+        /// Creates any domain collection that does not exist yet, from its
+        /// shipped definition file.
         /// </summary>
-        private static object TutorBooking(Dictionary<string, object> b, Names names) => new
+        private async Task<APIResult> EnsureCollectionsAsync(IComponentContext componentContext)
         {
-            Id = b.Id("Id"),
-            StudentName = b.Str("StudentName"),
-            Offering = b.Id("Offering"),
-            OfferingTitle = names.Offering(b.Id("Offering")),
-            StartUtc = b.Date("StartUtc"),
-            EndUtc = b.Date("EndUtc"),
-            Status = b.Str("Status"),
-            CreditsCharged = b.Dec("CreditsCharged"),
-            IsTrial = b.Bool("IsTrial"),
-            MeetingUrl = b.Str("MeetingUrl"),
-            StudentTimezone = b.Str("StudentTimezone"),
-            StudentNote = b.Str("StudentNote"),
-            ProblemReport = b.Str("ProblemReport"),
-            CancelledOn = b.Date("CancelledOn")
-        };
+            var list = await componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
+            {
+                Action = Actions.Get().Provider().Database().GetCollectionsList,
+                Data = new Dictionary<string, object>()
+            });
+            if (!list.Success)
+                return list;
+
+            var existing = (list.Data as IEnumerable<object>)?.Select(x => x?.ToString() ?? "")
+                ?? (list.Data as IEnumerable<string>)
+                ?? Enumerable.Empty<string>();
+            var existingSet = existing.ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+            foreach (var collection in TuitionCollections.InstallOrder)
+            {
+                if (existingSet.Contains(collection))
+                    continue;
+
+                var definition = _componentContext.Storage.ReadFileFromInstallation($"{collection}.json");
+
+                var created = await componentContext.Actions.RunAction(
+                    new DorravelWorkspaceComponentActionRequest
+                    {
+                        Action = Actions.Get().Provider().Database().CreateCollectionUsingDefinitionFileObject,
+                        Data = new CreateCollectionUsingDefinitionFileObjectModel
+                        {
+                            CollectionDefinition = definition
+                        }
+                    });
+                if (!created.Success)
+                    return created;
+                Console.WriteLine($"[Tuition] Created collection {collection}");
+
+                var meta = await componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
+                {
+                    Action = Actions.Get().Provider().Database().InsertCollectionInformation,
+                    Data = new InsertCollectionInformationModel
+                    {
+                        CollectionDefinition = definition
+                    }
+                });
+                if (!meta.Success)
+                    return meta;
+            }
+
+            return SuccessCodes.Get().DorravelWorkspace().SCHEMA_INSTALLED.GetAPIResult();
+        }
+
+        public override async Task<APIResult> UnInstall(HWSUnInstallationPhase phase,
+            IComponentContext componentContext)
+        {
+            // Reverse FK order.
+            try
+            {
+                var operationsList = Enumerable.Reverse(TuitionCollections.InstallOrder);
+
+                if (phase == HWSUnInstallationPhase.PreUnInstall)
+                    return SuccessCodes.Get().DorravelWorkspace().PRE_UN_INSTALLED.GetAPIResult();
+
+                if (phase == HWSUnInstallationPhase.Data)
+                {
+                    foreach (var collection in operationsList)
+                    {
+                        var result = await componentContext.Actions.RunAction(
+                            new DorravelWorkspaceComponentActionRequest
+                            {
+                                Action = Actions.Get().Provider().Database().DeleteCollectionInformation,
+                                Data = new DeleteCollectionInformationModel
+                                {
+                                    Code = GetCode(),
+                                    CollectionName = collection
+                                }
+                            });
+                        if (!result.Success)
+                            return result;
+                    }
+                    return SuccessCodes.Get().DorravelWorkspace().DATA_UN_INSTALLED.GetAPIResult();
+                }
+
+                if (phase == HWSUnInstallationPhase.Schema)
+                {
+                    foreach (var collection in operationsList)
+                    {
+                        var result = await componentContext.Actions.RunAction(
+                            new DorravelWorkspaceComponentActionRequest
+                            {
+                                Action = Actions.Get().Provider().Database().DeleteCollection,
+                                Data = new DeleteCollectionModel
+                                {
+                                    Collection = collection
+                                }
+                            });
+                        if (!result.Success)
+                            return result;
+                    }
+                    return SuccessCodes.Get().DorravelWorkspace().SCHEMA_UN_INSTALLED.GetAPIResult();
+                }
+
+                return SuccessCodes.Get().DorravelWorkspace().COMPONENT_UNINSTALLED.GetAPIResult();
+            }
+            catch (Exception ex)
+            {
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult($"Uninstall failed: {ex.Message}");
+            }
+        }
+
+        // =====================================================================
+        // Shared helpers
+        // =====================================================================
 
         /// <summary>
-        /// Admin view. It adds the student id, email and commission but leaves out the meeting link
-        /// and timezone.
+        /// The app's own typed error set over the workspace's
+        /// <see cref="ErrorCodes"/>.
         /// </summary>
-        private static object AdminBooking(Dictionary<string, object> b, Names names) => new
-        {
-            Id = b.Id("Id"),
-            Tutor = b.Id("Tutor"),
-            TutorName = names.Tutor(b.Id("Tutor")),
-            Student = b.Id("Student"),
-            StudentName = b.Str("StudentName"),
-            StudentEmail = b.Str("StudentEmail"),
-            Offering = b.Id("Offering"),
-            OfferingTitle = names.Offering(b.Id("Offering")),
-            StartUtc = b.Date("StartUtc"),
-            EndUtc = b.Date("EndUtc"),
-            Status = b.Str("Status"),
-            CreditsCharged = b.Dec("CreditsCharged"),
-            CommissionPercent = b.Dec("CommissionPercent"),
-            CreditsRefunded = b.Dec("CreditsRefunded"),
-            IsTrial = b.Bool("IsTrial"),
-            StudentNote = b.Str("StudentNote"),
-            ProblemReport = b.Str("ProblemReport"),
-            CancelledOn = b.Date("CancelledOn")
-        };
+        private static TuitionAppErrorCodes Errors =>
+            ErrorCodes.Get().TuitionApp();
 
         /// <summary>
-        /// A booking belonging to another student is reported as not found.
+        /// The app's own typed success set over the workspace's
+        /// <see cref="SuccessCodes"/>.
         /// </summary>
-        private async Task<Dictionary<string, object>> OwnBookingAsync(Guid bookingId, Guid student)
+        private static TuitionAppSuccessCodes Successes =>
+            SuccessCodes.Get().TuitionApp();
+
+        /// <summary>
+        /// An operation failure as a typed code from the error set, with an
+        /// optional detail.
+        /// </summary>
+        private static TuitionResultException Fail(ErrorCode code, string detail = "")
         {
-            var b = await ByIdAsync("HWS_APP_TUITION_BOOKINGS", bookingId);
-            if (b == null || b.Id("Student") != student) throw Fail(Errors.BOOKING_NOT_FOUND);
-            return b;
+            return new TuitionResultException(code.GetAPIResult(detail));
+        }
+
+        /// <summary>
+        /// An "everything loaded, nothing changed" result, carrying the typed
+        /// <see cref="TuitionAppSuccessCodes.LOADED"/> code.
+        /// </summary>
+        private static APIResult Loaded(object? data, object? meta = null)
+        {
+            return Successes.LOADED.GetAPIResult(data, meta);
+        }
+
+        /// <summary>
+        /// Runs an operation body under the one failure convention: a known
+        /// outcome is its own status, anything unexpected becomes a logged
+        /// error result instead of escaping as a 500.
+        /// </summary>
+        private async Task<APIResult> Run(string what, Func<Task<APIResult>> body)
+        {
+            try
+            {
+                return await body();
+            }
+            catch (TuitionResultException known)
+            {
+                return known.Result;
+            }
+            catch (Exception ex)
+            {
+                _logger?.LogError(ex, "TUITION: {What} failed", what);
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult($"{what} failed: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Reads an action payload as a typed model; an empty payload gives a
+        /// fresh instance.
+        /// </summary>
+        private static T Request<T>(object? obj)
+            where T : class, new()
+        {
+            return ActionHelper.DeserializeSingleValue<T>(obj) ?? new T();
+        }
+
+        // ------------------------------------------------------------------
+        // QUERIES - rows are Dictionary<string, object> throughout
+        // ------------------------------------------------------------------
+
+        /// <summary>
+        /// The caller's Id, Guid.Empty when nobody is signed in. Users are
+        /// GUID-keyed, so an id is always a Guid.
+        /// </summary>
+        private async Task<Guid> CurrentUserIdAsync()
+        {
+            var user = _httpContextAccessor?.HttpContext?.User ?? new System.Security.Claims.ClaimsPrincipal();
+            var claims = await _componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
+            {
+                Action = Actions.Get().Provider().Authentication().GetUserId,
+                Data = new GetUserIdModel
+                {
+                    User = user
+                }
+            });
+            if (!claims.Success || claims.Data == null)
+                return Guid.Empty;
+
+            return claims.Data is Guid g ? g : (Guid.TryParse(claims.Data.ToString(), out var parsed) ? parsed : Guid.Empty);
+        }
+
+        /// <summary>
+        /// The caller's Id, or a TuitionResultException that Run turns into a
+        /// structured error.
+        /// </summary>
+        private async Task<Guid> RequireUserAsync()
+        {
+            var id = await CurrentUserIdAsync();
+            return id != Guid.Empty ? id : throw Fail(Errors.USER_REQUIRED);
+        }
+
+        private static DatabaseQuerySearchItem Eq(string name, object? value)
+        {
+            return new DatabaseQuerySearchItem
+            {
+                Name = name,
+                Condition = AttributeCondition.Equals,
+                Value = value,
+                CaseSensitive = false
+            };
+        }
+
+        private async Task<List<Dictionary<string, object?>>> RowsAsync(string collection,
+            params DatabaseQuerySearchItem[] conditions)
+        {
+            var result = await _componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
+            {
+                Action = Actions.Get().Provider().Database().GetRecords,
+                Data = new GetRecordsModel
+                {
+                    Collection = collection,
+                    Parameters = conditions.ToList(),
+                    SelectSettings = new SelectSettings()
+                }
+            });
+            if (!result.Success)
+                throw new InvalidOperationException($"Reading {collection} failed: {result.ErrorCode} {result.AdditionalErrorInformation}");
+
+            return Rec.Rows(result.Data);
+        }
+
+        private async Task<Dictionary<string, object?>?> RowAsync(string collection,
+            params DatabaseQuerySearchItem[] conditions)
+        {
+            return (await RowsAsync(collection, conditions)).FirstOrDefault();
+        }
+
+        private async Task<Dictionary<string, object?>?> ByIdAsync(string collection, Guid id)
+        {
+            return id == Guid.Empty ? null : await RowAsync(collection, Eq("Id", id));
+        }
+
+        // ------------------------------------------------------------------
+        // WRITES
+        // ------------------------------------------------------------------
+
+        private Task<APIResult> InsertAsync(string collection, Dictionary<string, object?> data)
+        {
+            return _componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
+            {
+                Action = Actions.Get().Provider().Database().InsertRecord,
+                Data = new InsertRecordModel
+                {
+                    Collection = collection,
+                    Data = data
+                }
+            });
+        }
+
+        private Task<APIResult> UpdateAsync(string collection, Dictionary<string, object?> data,
+            params DatabaseQuerySearchItem[] conditions)
+        {
+            return _componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
+            {
+                Action = Actions.Get().Provider().Database().UpdateRecordsByConditions,
+                Data = new UpdateRecordsByConditionsModel
+                {
+                    Collection = collection,
+                    Data = data,
+                    Parameters = conditions.ToList()
+                }
+            });
+        }
+
+        // =====================================================================
+        // BOOKINGS
+        // =====================================================================
+        // The booking rules are enforced inside these operations, not in the UI.
+
+        /// <summary>
+        /// Tutor side. A student no-show is refused unless the lesson has
+        /// already started; the lesson is still credited to the tutor.
+        /// </summary>
+        public Task<APIResult> MarkBookingNoShow(object obj)
+        {
+            return Run("Marking a no-show", async () =>
+            {
+                var me = await RequireOwnTutorAsync();
+
+                // Ownership is checked before the state.
+                var booking = await TutorBookingAsync(Request<BookingModel>(obj).Booking, Rec.Id(me, "Id"));
+                if (Rec.Str(booking, "Status") != "Confirmed")
+                    throw Fail(Errors.BOOKING_STATE_INVALID);
+
+                if (UtcNow() < StartOf(booking))
+                    throw Fail(Errors.BOOKING_NOT_STARTED);
+
+                // A student no-show is still a delivered lesson.
+                await WriteBookingEarningAsync(booking);
+                Ensure(await UpdateAsync("HWS_APP_TUITION_BOOKINGS",
+                    new Dictionary<string, object?> { { "Status", "NoShow" } },
+                    Eq("Id", Rec.Id(booking, "Id"))));
+
+                return Successes.BOOKING_UPDATED.GetAPIResult(new
+                {
+                    Booking = Rec.Id(booking, "Id"),
+                    Status = "NoShow"
+                });
+            });
+        }
+
+        public Task<APIResult> AdminGetBookings(object obj)
+        {
+            return Run("Reading bookings", async () =>
+            {
+                var request = Request<AdminListModel>(obj);
+                var conditions = new List<DatabaseQuerySearchItem>();
+                if (!string.IsNullOrWhiteSpace(request.Status)) conditions.Add(Eq("Status", request.Status.Trim()));
+                if (request.Tutor is { } tutor && tutor != Guid.Empty) conditions.Add(Eq("Tutor", tutor));
+
+                var names = await NamesAsync();
+                var rows = (await RowsAsync("HWS_APP_TUITION_BOOKINGS", conditions.ToArray()))
+                    .OrderByDescending(b => Rec.Date(b, "StartUtc"))
+                    .Select(b => AdminBooking(b, names))
+                    .ToList();
+                return Page(rows, request.Page, request.PageSize);
+            });
+        }
+
+        /// <summary>
+        /// Admin decision on a disputed booking. Complete pays the tutor;
+        /// Refund returns the credits and reverses any earning.
+        /// </summary>
+        public Task<APIResult> AdminResolveBooking(object obj)
+        {
+            return Run("Resolving a booking", async () =>
+            {
+                var request = Request<ResolveBookingModel>(obj);
+                var booking = await ByIdAsync("HWS_APP_TUITION_BOOKINGS", request.Booking)
+                    ?? throw Fail(Errors.BOOKING_NOT_FOUND);
+                var bookingId = Rec.Id(booking, "Id");
+
+                if (Rec.Str(booking, "Status") != "Disputed")
+                    throw Fail(Errors.BOOKING_STATE_INVALID);
+
+                if (request.Outcome == "Complete")
+                {
+                    await WriteBookingEarningAsync(booking);
+                    Ensure(await UpdateAsync("HWS_APP_TUITION_BOOKINGS",
+                        new Dictionary<string, object?> { { "Status", "Completed" } },
+                        Eq("Id", bookingId)));
+
+                    return Successes.BOOKING_UPDATED.GetAPIResult(new { Booking = bookingId, Status = "Completed" });
+                }
+
+                if (request.Outcome == "Refund")
+                {
+                    var credited = await RefundBookingAsync(booking);
+                    await ReverseEarningAsync($"booking:{bookingId}");
+
+                    Ensure(await UpdateAsync("HWS_APP_TUITION_BOOKINGS",
+                        new Dictionary<string, object?>
+                        {
+                            { "Status", "Refunded" },
+                            { "CreditsRefunded", credited }
+                        },
+                        Eq("Id", bookingId)));
+
+                    return Successes.BOOKING_UPDATED.GetAPIResult(new
+                    {
+                        Booking = bookingId,
+                        Status = "Refunded",
+                        CreditsRefunded = credited
+                    });
+                }
+
+                throw Fail(Errors.INVALID_REQUEST_DATA, nameof(ResolveBookingModel.Outcome));
+            });
         }
     }
 }
