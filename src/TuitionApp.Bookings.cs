@@ -435,7 +435,7 @@ public partial class TuitionApp
             // fourteen days later. A disputed booking is not in this list, so a second report is
             // refused.
             if (status is not (BookingStatuses.Confirmed or BookingStatuses.Completed or BookingStatuses.NoShow) ||
-                now < StartOf(booking) || now > EndOf(booking).AddDays(14)) throw Fail(Errors.BOOKING_STATE_INVALID);
+                now < StartOf(booking) || now > EndOf(booking).AddDays(ProblemReportDays)) throw Fail(Errors.BOOKING_STATE_INVALID);
 
             Ensure(await UpdateAsync("HWS_APP_TUITION_BOOKINGS",
                 new Dictionary<string, object>

@@ -105,7 +105,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
             int cancelled = bookings.Count(b => Rec.Date(b, "CancelledOn") >= from && Rec.Date(b, "CancelledOn") < to);
 
             // This uses now, not the window end, so later today is included. Sorting soonest first
-            // makes Take(6) below show the next lessons.
+            // makes Take(DashboardListSize) below show the next lessons.
             var upcoming = bookings.Where(b => Rec.Str(b, "Status") == "Confirmed" && Rec.Date(b, "StartUtc") >= now).OrderBy(b => Rec.Date(b, "StartUtc")).ToList();
             var disputed = bookings.Where(b => Rec.Str(b, "Status") == "Disputed").OrderBy(b => Rec.Date(b, "StartUtc")).ToList();
             // Oldest first, so the queue shown below is the submissions that have waited longest.
@@ -199,9 +199,9 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
                 },
                 Series = series,
                 TopTutors = topTutors,
-                Upcoming = upcoming.Take(6).Select(b => AdminBooking(b, names)).ToList(),
-                Disputes = disputed.Take(6).Select(b => AdminBooking(b, names)).ToList(),
-                EssayQueue = submissionsWaiting.Take(6).Select(s => AdminSubmission(s, names)).ToList()
+                Upcoming = upcoming.Take(DashboardListSize).Select(b => AdminBooking(b, names)).ToList(),
+                Disputes = disputed.Take(DashboardListSize).Select(b => AdminBooking(b, names)).ToList(),
+                EssayQueue = submissionsWaiting.Take(DashboardListSize).Select(s => AdminSubmission(s, names)).ToList()
             });
         });
 
