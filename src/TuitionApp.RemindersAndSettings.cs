@@ -414,6 +414,6 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
             throw Fail(Errors.FILE_NOT_ALLOWED, "");
         }
 
-        return Loaded(new { MediaId = mediaId, Url = (object?)url.Data });
+        return Loaded(new { MediaId = mediaId, Url = url.Data });
     }
 }

@@ -411,7 +411,7 @@ namespace Dorravel.Workspace.App.Tuition
             // an array with each id once.
             List<Guid> subjectIds = (subjects ?? new List<Guid>()).Distinct().ToList();
 
-            return (new { Id = id, Slug = slug, DisplayName = displayName, Headline = headline, Bio = bio, Credentials = credentials, ProfilePictureId = profilePicture, IntroVideoId = introVideo, Timezone = timezone, Subjects = subjectIds }) as object;
+            return new { Id = id, Slug = slug, DisplayName = displayName, Headline = headline, Bio = bio, Credentials = credentials, ProfilePictureId = profilePicture, IntroVideoId = introVideo, Timezone = timezone, Subjects = subjectIds };
         }
 
         private static object PublicSubject(Dictionary<string, object?> subject)
@@ -422,7 +422,7 @@ namespace Dorravel.Workspace.App.Tuition
             string slug = Rec.Str(subject, "Slug");
             int sortOrder = Rec.Int(subject, "SortOrder");
 
-            return (new { Id = id, Name = name, Slug = slug, SortOrder = sortOrder }) as object;
+            return new { Id = id, Name = name, Slug = slug, SortOrder = sortOrder };
         }
 
         private static object OfferingShape(Dictionary<string, object?> offering, bool withFlags)
@@ -439,7 +439,7 @@ namespace Dorravel.Workspace.App.Tuition
             // Without flags, IsActive is reported as true whatever the row holds.
             bool isActive = withFlags ? Rec.Bool(offering, "IsActive") : true;
 
-            return (new
+            return new
             {
                 Id = id,
                 Tutor = tutor,
@@ -451,7 +451,7 @@ namespace Dorravel.Workspace.App.Tuition
                 CreditPrice = creditPrice,
                 IsTrial = isTrial,
                 IsActive = isActive,
-            }) as object;
+            };
         }
 
         /// <summary>The tutor's own view of his profile — one row of it.</summary>
@@ -473,7 +473,7 @@ namespace Dorravel.Workspace.App.Tuition
             bool isPublished = Rec.Bool(tutor, "IsPublished");
             bool isActive = Rec.Bool(tutor, "IsActive");
 
-            return (new
+            return new
             {
                 Id = id,
                 Slug = slug,
@@ -489,7 +489,7 @@ namespace Dorravel.Workspace.App.Tuition
                 CommissionPercent = commissionPercent,
                 IsPublished = isPublished,
                 IsActive = isActive,
-            }) as object;
+            };
         }
 
         /// <summary>A row as staff sees it — including the account behind it, which a student is never handed.</summary>
@@ -513,7 +513,7 @@ namespace Dorravel.Workspace.App.Tuition
             bool isPublished = Rec.Bool(tutor, "IsPublished");
             bool isActive = Rec.Bool(tutor, "IsActive");
 
-            return (new
+            return new
             {
                 Id = id,
                 UserId = userId,
@@ -530,7 +530,7 @@ namespace Dorravel.Workspace.App.Tuition
                 CommissionPercent = commissionPercent,
                 IsPublished = isPublished,
                 IsActive = isActive,
-            }) as object;
+            };
         }
 
         /// <summary>Treats the empty GUID as no reference at all.</summary>
@@ -540,7 +540,7 @@ namespace Dorravel.Workspace.App.Tuition
 
             // Callers get null instead of the empty GUID, so a missing picture or video serializes
             // as null.
-            return id == Guid.Empty ? (Guid?)null : id;
+            return id == Guid.Empty ? null : id;
         }
 
         /// <summary>

@@ -74,7 +74,7 @@ namespace Dorravel.Workspace.App.Tuition
                 // slice of the name order.
                 return Page(
                     tutors.OrderBy(t => t.Str(nameof(TuitionTutorDataModel.DisplayName)), StringComparer.OrdinalIgnoreCase)
-                          .Select(t => (object) PublicTutor(t, subjectsByTutor[t.Id(nameof(TuitionTutorDataModel.Id))]))
+                          .Select(t => PublicTutor(t, subjectsByTutor[t.Id(nameof(TuitionTutorDataModel.Id))]))
                           .ToList(),
                     request.Page,
                     request.PageSize);
