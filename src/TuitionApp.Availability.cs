@@ -100,13 +100,12 @@ namespace Dorravel.Workspace.App.Tuition
             var (offering, tutor) = await BookableOfferingAsync(request.Offering, "Lesson");
             // Guid.Empty skips the tutor check. A mismatch reports the offering as not found.
             if (request.Tutor != Guid.Empty && request.Tutor != tutor.Id("Id")) throw Fail(Errors.OFFERING_NOT_FOUND);
-            var tutorId = tutor.Id("Id");
-            var offeringId = offering.Id("Id");
-            var timezone = tutor.Str("Timezone");
-            var slotMinutes = await SettingIntAsync("SlotMinutes");
-            var durationMinutes = offering.Int("DurationMinutes");
-            var starts = await OpenStartsAsync(tutor, offering, from, to);
-            return Loaded(new { Tutor = tutorId, Offering = offeringId, TutorTimezone = timezone, SlotMinutes = slotMinutes, DurationMinutes = durationMinutes, Starts = starts });
+            return Loaded(new
+            {
+                Tutor = tutor.Id("Id"), Offering = offering.Id("Id"), TutorTimezone = tutor.Str("Timezone"),
+                SlotMinutes = await SettingIntAsync("SlotMinutes"), DurationMinutes = offering.Int("DurationMinutes"),
+                Starts = await OpenStartsAsync(tutor, offering, from, to)
+            });
         });
 
         public Task<APIResult> GetTutorOwnAvailability(object obj) => Run("Reading availability", async () =>

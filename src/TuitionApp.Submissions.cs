@@ -90,10 +90,8 @@ namespace Dorravel.Workspace.App.Tuition
 
                 // The insert does not hand back the generated id, so the row is found again
                 // through the random reference written into it.
-                Dictionary<string, object?>? row = await RowAsync("HWS_APP_TUITION_SUBMISSIONS",
-                    Eq("Reference", reference));
-
-                Dictionary<string, object?> submission = row ?? throw Fail(Errors.SAVE_FAILED);
+                Dictionary<string, object?> submission = await RowAsync("HWS_APP_TUITION_SUBMISSIONS",
+                    Eq("Reference", reference)) ?? throw Fail(Errors.SAVE_FAILED);
                 Guid submissionId = Rec.Id(submission, "Id");
 
                 // Stays null for a free offering, because the wallet is never called and the
@@ -397,139 +395,89 @@ namespace Dorravel.Workspace.App.Tuition
         /// </summary>
         private static object PublicTutor(Dictionary<string, object?> tutor, IEnumerable<Guid>? subjects = null)
         {
-            Guid id = Rec.Id(tutor, "Id");
-
-            string slug = Rec.Str(tutor, "Slug");
-            string displayName = Rec.Str(tutor, "DisplayName");
-            string headline = Rec.Str(tutor, "Headline");
-            string bio = Rec.Str(tutor, "Bio");
-            string credentials = Rec.Str(tutor, "Credentials");
-            Guid? profilePicture = NullableId(tutor, "ProfilePictureId");
-            Guid? introVideo = NullableId(tutor, "IntroVideoId");
-            string timezone = Rec.Str(tutor, "Timezone");
-            // A null list becomes an empty one and duplicates are removed, so Subjects is always
-            // an array with each id once.
-            List<Guid> subjectIds = (subjects ?? new List<Guid>()).Distinct().ToList();
-
-            return new { Id = id, Slug = slug, DisplayName = displayName, Headline = headline, Bio = bio, Credentials = credentials, ProfilePictureId = profilePicture, IntroVideoId = introVideo, Timezone = timezone, Subjects = subjectIds };
+            return new
+            {
+                Id = Rec.Id(tutor, "Id"),
+                Slug = Rec.Str(tutor, "Slug"),
+                DisplayName = Rec.Str(tutor, "DisplayName"),
+                Headline = Rec.Str(tutor, "Headline"),
+                Bio = Rec.Str(tutor, "Bio"),
+                Credentials = Rec.Str(tutor, "Credentials"),
+                ProfilePictureId = NullableId(tutor, "ProfilePictureId"),
+                IntroVideoId = NullableId(tutor, "IntroVideoId"),
+                Timezone = Rec.Str(tutor, "Timezone"),
+                // A null list becomes an empty one and duplicates are removed, so Subjects is always
+                // an array with each id once.
+                Subjects = (subjects ?? new List<Guid>()).Distinct().ToList(),
+            };
         }
 
         private static object PublicSubject(Dictionary<string, object?> subject)
         {
-            Guid id = Rec.Id(subject, "Id");
-
-            string name = Rec.Str(subject, "Name");
-            string slug = Rec.Str(subject, "Slug");
-            int sortOrder = Rec.Int(subject, "SortOrder");
-
-            return new { Id = id, Name = name, Slug = slug, SortOrder = sortOrder };
+            return new { Id = Rec.Id(subject, "Id"), Name = Rec.Str(subject, "Name"), Slug = Rec.Str(subject, "Slug"), SortOrder = Rec.Int(subject, "SortOrder") };
         }
 
         private static object OfferingShape(Dictionary<string, object?> offering, bool withFlags)
         {
-            Guid id = Rec.Id(offering, "Id");
-            Guid tutor = Rec.Id(offering, "Tutor");
-            Guid subject = Rec.Id(offering, "Subject");
-            string kind = Rec.Str(offering, "Kind");
-            string title = Rec.Str(offering, "Title");
-            string description = Rec.Str(offering, "Description");
-            int durationMinutes = Rec.Int(offering, "DurationMinutes");
-            decimal creditPrice = Rec.Dec(offering, "CreditPrice");
-            bool isTrial = Rec.Bool(offering, "IsTrial");
-            // Without flags, IsActive is reported as true whatever the row holds.
-            bool isActive = withFlags ? Rec.Bool(offering, "IsActive") : true;
-
             return new
             {
-                Id = id,
-                Tutor = tutor,
-                Subject = subject,
-                Kind = kind,
-                Title = title,
-                Description = description,
-                DurationMinutes = durationMinutes,
-                CreditPrice = creditPrice,
-                IsTrial = isTrial,
-                IsActive = isActive,
+                Id = Rec.Id(offering, "Id"),
+                Tutor = Rec.Id(offering, "Tutor"),
+                Subject = Rec.Id(offering, "Subject"),
+                Kind = Rec.Str(offering, "Kind"),
+                Title = Rec.Str(offering, "Title"),
+                Description = Rec.Str(offering, "Description"),
+                DurationMinutes = Rec.Int(offering, "DurationMinutes"),
+                CreditPrice = Rec.Dec(offering, "CreditPrice"),
+                IsTrial = Rec.Bool(offering, "IsTrial"),
+                // Without flags, IsActive is reported as true whatever the row holds.
+                IsActive = withFlags ? Rec.Bool(offering, "IsActive") : true,
             };
         }
 
         /// <summary>The tutor's own view of his profile — one row of it.</summary>
         private static object OwnTutor(Dictionary<string, object?> tutor)
         {
-            Guid id = Rec.Id(tutor, "Id");
-
-            string slug = Rec.Str(tutor, "Slug");
-            string displayName = Rec.Str(tutor, "DisplayName");
-            string headline = Rec.Str(tutor, "Headline");
-            string bio = Rec.Str(tutor, "Bio");
-            string credentials = Rec.Str(tutor, "Credentials");
-            Guid? profilePicture = NullableId(tutor, "ProfilePictureId");
-            Guid? introVideo = NullableId(tutor, "IntroVideoId");
-            string timezone = Rec.Str(tutor, "Timezone");
-            string meetingUrl = Rec.Str(tutor, "MeetingUrl");
-            string contactEmail = Rec.Str(tutor, "ContactEmail");
-            decimal commissionPercent = Rec.Dec(tutor, "CommissionPercent");
-            bool isPublished = Rec.Bool(tutor, "IsPublished");
-            bool isActive = Rec.Bool(tutor, "IsActive");
-
             return new
             {
-                Id = id,
-                Slug = slug,
-                DisplayName = displayName,
-                Headline = headline,
-                Bio = bio,
-                Credentials = credentials,
-                ProfilePictureId = profilePicture,
-                IntroVideoId = introVideo,
-                Timezone = timezone,
-                MeetingUrl = meetingUrl,
-                ContactEmail = contactEmail,
-                CommissionPercent = commissionPercent,
-                IsPublished = isPublished,
-                IsActive = isActive,
+                Id = Rec.Id(tutor, "Id"),
+                Slug = Rec.Str(tutor, "Slug"),
+                DisplayName = Rec.Str(tutor, "DisplayName"),
+                Headline = Rec.Str(tutor, "Headline"),
+                Bio = Rec.Str(tutor, "Bio"),
+                Credentials = Rec.Str(tutor, "Credentials"),
+                ProfilePictureId = NullableId(tutor, "ProfilePictureId"),
+                IntroVideoId = NullableId(tutor, "IntroVideoId"),
+                Timezone = Rec.Str(tutor, "Timezone"),
+                MeetingUrl = Rec.Str(tutor, "MeetingUrl"),
+                ContactEmail = Rec.Str(tutor, "ContactEmail"),
+                CommissionPercent = Rec.Dec(tutor, "CommissionPercent"),
+                IsPublished = Rec.Bool(tutor, "IsPublished"),
+                IsActive = Rec.Bool(tutor, "IsActive"),
             };
         }
 
         /// <summary>A row as staff sees it — including the account behind it, which a student is never handed.</summary>
         private static object AdminTutor(Dictionary<string, object?> tutor)
         {
-            Guid id = Rec.Id(tutor, "Id");
-            // UserId appears only in this shape.
-            Guid userId = Rec.Id(tutor, "UserId");
-
-            string slug = Rec.Str(tutor, "Slug");
-            string displayName = Rec.Str(tutor, "DisplayName");
-            string headline = Rec.Str(tutor, "Headline");
-            string bio = Rec.Str(tutor, "Bio");
-            string credentials = Rec.Str(tutor, "Credentials");
-            Guid? profilePicture = NullableId(tutor, "ProfilePictureId");
-            Guid? introVideo = NullableId(tutor, "IntroVideoId");
-            string timezone = Rec.Str(tutor, "Timezone");
-            string meetingUrl = Rec.Str(tutor, "MeetingUrl");
-            string contactEmail = Rec.Str(tutor, "ContactEmail");
-            decimal commissionPercent = Rec.Dec(tutor, "CommissionPercent");
-            bool isPublished = Rec.Bool(tutor, "IsPublished");
-            bool isActive = Rec.Bool(tutor, "IsActive");
-
             return new
             {
-                Id = id,
-                UserId = userId,
-                Slug = slug,
-                DisplayName = displayName,
-                Headline = headline,
-                Bio = bio,
-                Credentials = credentials,
-                ProfilePictureId = profilePicture,
-                IntroVideoId = introVideo,
-                Timezone = timezone,
-                MeetingUrl = meetingUrl,
-                ContactEmail = contactEmail,
-                CommissionPercent = commissionPercent,
-                IsPublished = isPublished,
-                IsActive = isActive,
+                Id = Rec.Id(tutor, "Id"),
+                // UserId appears only in this shape.
+                UserId = Rec.Id(tutor, "UserId"),
+                Slug = Rec.Str(tutor, "Slug"),
+                DisplayName = Rec.Str(tutor, "DisplayName"),
+                Headline = Rec.Str(tutor, "Headline"),
+                Bio = Rec.Str(tutor, "Bio"),
+                Credentials = Rec.Str(tutor, "Credentials"),
+                ProfilePictureId = NullableId(tutor, "ProfilePictureId"),
+                IntroVideoId = NullableId(tutor, "IntroVideoId"),
+                Timezone = Rec.Str(tutor, "Timezone"),
+                MeetingUrl = Rec.Str(tutor, "MeetingUrl"),
+                ContactEmail = Rec.Str(tutor, "ContactEmail"),
+                CommissionPercent = Rec.Dec(tutor, "CommissionPercent"),
+                IsPublished = Rec.Bool(tutor, "IsPublished"),
+                IsActive = Rec.Bool(tutor, "IsActive"),
             };
         }
 
