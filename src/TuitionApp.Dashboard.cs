@@ -66,10 +66,10 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
     public Task<APIResult> AdminGetDashboard(object obj)
         => Run("Reading the dashboard", async () =>
         {
-            var p = Request<DashboardModel>(obj);
+            var request = Request<DashboardModel>(obj);
             // A missing or non-positive Days means 30, and the result is clamped to 7..365. A
             // request for 3 days gives 7, and one for 1000 gives 365.
-            var days = Math.Clamp(p.Days > 0 ? p.Days.Value : 30, 7, 365);
+            var days = Math.Clamp(request.Days > 0 ? request.Days.Value : 30, 7, 365);
             var now = UtcNow();
             // The window ends at the start of tomorrow (UTC), so today counts as a full day. With
             // days = 30 and a current date D, it covers D-29 00:00 up to D+1 00:00.
@@ -142,13 +142,13 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 
             // Top five tutors by gross. Equal gross is ordered by name, ignoring case.
             var topTutors = periodEarnings.GroupBy(e => Rec.Id(e, "Tutor"))
-                .Select(row => new TutorEarningsRow(
-                    row.Key,
-                    names.Tutor(row.Key),
-                    row.Count(e => Rec.Id(e, "Booking") != Guid.Empty),
-                    row.Count(e => Rec.Id(e, "Submission") != Guid.Empty),
-                    row.Sum(e => Rec.Dec(e, "GrossGbp")),
-                    row.Sum(e => Rec.Dec(e, "CommissionGbp"))))
+                .Select(group => new TutorEarningsRow(
+                    group.Key,
+                    names.Tutor(group.Key),
+                    group.Count(e => Rec.Id(e, "Booking") != Guid.Empty),
+                    group.Count(e => Rec.Id(e, "Submission") != Guid.Empty),
+                    group.Sum(e => Rec.Dec(e, "GrossGbp")),
+                    group.Sum(e => Rec.Dec(e, "CommissionGbp"))))
                 .OrderByDescending(row => row.GrossGbp).ThenBy(row => row.TutorName, StringComparer.OrdinalIgnoreCase).Take(5).ToList();
 
             // Overdue means submitted more than turnaroundDays × 24 hours ago, so 3 days gives 72

@@ -55,7 +55,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
     }
 
 
-    // GetMyEarnings — tutor's own ledger
+    // GetTutorOwnEarnings — tutor's own ledger
 
     /// <summary>
     /// A tutor's own ledger: one line per earned session, plus the money

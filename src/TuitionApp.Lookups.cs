@@ -56,7 +56,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 		// If the setting is missing, zero or negative, the turnaround is 3 days. The value is
 		// rounded to the nearest whole day.
 		var turnaroundDays = Rec.Int(Settings(), "SUBMISSION_TURNAROUND_DAYS"); if (turnaroundDays <= 0) turnaroundDays = 3;
-		bool Disputing(Dictionary<string, object?> b) => InPeriod(Rec.Date(b, "CancelledOn")) && (Rec.Str(b, "Status") == "CancelledByStudent" || Rec.Str(b, "Status") == "CancelledByTutor");
+		bool CancelledInPeriod(Dictionary<string, object?> b) => InPeriod(Rec.Date(b, "CancelledOn")) && (Rec.Str(b, "Status") == "CancelledByStudent" || Rec.Str(b, "Status") == "CancelledByTutor");
 		bool Upcoming(Dictionary<string, object?> b) => Rec.Str(b, "Status") == "Confirmed" && Rec.Date(b, "StartUtc") > now;
 		DateTime? Deadline(Dictionary<string, object?> s) { var d = Rec.Date(s, "SubmittedOn"); return d?.AddDays(turnaroundDays); }
 		bool Overdue(Dictionary<string, object?> s) => Rec.Str(s, "Status") == "Submitted" && Deadline(s) < now;
@@ -70,7 +70,7 @@ public partial class TuitionApp : DorravelWorkspaceAppBase, ITuitionApp
 			["TutorsLive"] = tutors.Count(t => Rec.Str(t, "Status") == "Approved" && Rec.Bool(t, "IsActive") && Rec.Bool(t, "IsPublished")),
 			["LessonsInPeriod"] = periodLessons.Count(b => lessonStatuses.Contains(Rec.Str(b, "Status"))),
 			["WithdrawalsInPeriod"] = periodLessons.Count(b => cancelStatuses.Contains(Rec.Str(b, "Status"))),
-			["DisputesOpen"] = bookings.Count(Disputing),
+			["DisputesOpen"] = bookings.Count(CancelledInPeriod),
 			["UpcomingLessons"] = bookings.Count(Upcoming),
 			["AssignmentsAwaitingMarking"] = submissions.Count(s => Rec.Str(s, "Status") == "Submitted"),
 			["AssignmentsOverdue"] = submissions.Count(Overdue),

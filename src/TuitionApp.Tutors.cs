@@ -203,7 +203,7 @@ namespace Dorravel.Workspace.App.Tuition
         /// <summary>
         /// Validation shared by the tutor's own save and the admin's save.
         /// </summary>
-        private static Dictionary<string, dynamic> ProfileData(TutorProfileModel request)
+        private static Dictionary<string, object?> ProfileData(TutorProfileModel request)
         {
             string displayName = (request.DisplayName ?? "").Trim();
 
@@ -242,7 +242,7 @@ namespace Dorravel.Workspace.App.Tuition
 
             // Headline is trimmed, but Bio and Credentials are stored as sent, apart from null
             // becoming empty.
-            Dictionary<string, dynamic> data = new()
+            Dictionary<string, object?> data = new()
             {
                 [nameof(TuitionTutorDataModel.DisplayName)] = displayName,
                 [nameof(TuitionTutorDataModel.Headline)] = (request.Headline ?? "").Trim(),
@@ -345,7 +345,7 @@ namespace Dorravel.Workspace.App.Tuition
                 throw Fail(Errors.SUBJECT_NOT_FOUND);
             }
 
-            Dictionary<string, dynamic> data = new()
+            Dictionary<string, object?> data = new()
             {
                 [nameof(TuitionOfferingDataModel.Subject)] = request.Subject,
                 [nameof(TuitionOfferingDataModel.Kind)] = kind,
@@ -419,7 +419,7 @@ namespace Dorravel.Workspace.App.Tuition
                 AdminSaveTutorModel request = Request<AdminSaveTutorModel>(obj);
                 // Profile fields are validated first, so their errors are reported before slug or
                 // commission errors.
-                Dictionary<string, dynamic> data = ProfileData(request);
+                Dictionary<string, object?> data = ProfileData(request);
 
                 string slug = (request.Slug ?? "").Trim().ToLowerInvariant();
 

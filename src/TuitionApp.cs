@@ -221,14 +221,14 @@ namespace Dorravel.Workspace.App.Tuition
             // Reverse FK order.
             try
             {
-                var operationsList = Enumerable.Reverse(TuitionCollections.InstallOrder);
+                var uninstallOrder = Enumerable.Reverse(TuitionCollections.InstallOrder);
 
                 if (phase == HWSUnInstallationPhase.PreUnInstall)
                     return SuccessCodes.Get().DorravelWorkspace().PRE_UN_INSTALLED.GetAPIResult();
 
                 if (phase == HWSUnInstallationPhase.Data)
                 {
-                    foreach (var collection in operationsList)
+                    foreach (var collection in uninstallOrder)
                     {
                         var result = await componentContext.Actions.RunAction(
                             new DorravelWorkspaceComponentActionRequest
@@ -248,7 +248,7 @@ namespace Dorravel.Workspace.App.Tuition
 
                 if (phase == HWSUnInstallationPhase.Schema)
                 {
-                    foreach (var collection in operationsList)
+                    foreach (var collection in uninstallOrder)
                     {
                         var result = await componentContext.Actions.RunAction(
                             new DorravelWorkspaceComponentActionRequest
@@ -352,7 +352,7 @@ namespace Dorravel.Workspace.App.Tuition
         private async Task<Guid> CurrentUserIdAsync()
         {
             var user = _httpContextAccessor?.HttpContext?.User ?? new System.Security.Claims.ClaimsPrincipal();
-            var claims = await _componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
+            var result = await _componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
             {
                 Action = Actions.Get().Provider().Authentication().GetUserId,
                 Data = new GetUserIdModel
@@ -360,10 +360,10 @@ namespace Dorravel.Workspace.App.Tuition
                     User = user
                 }
             });
-            if (!claims.Success || claims.Data == null)
+            if (!result.Success || result.Data == null)
                 return Guid.Empty;
 
-            return claims.Data is Guid g ? g : (Guid.TryParse(claims.Data.ToString(), out var parsed) ? parsed : Guid.Empty);
+            return result.Data is Guid g ? g : (Guid.TryParse(result.Data.ToString(), out var parsed) ? parsed : Guid.Empty);
         }
 
         /// <summary>

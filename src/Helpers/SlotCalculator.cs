@@ -66,9 +66,9 @@ public static class SlotCalculator
         {
             // The earlier occurrence carries the larger offset, so subtracting the maximum gives
             // the earlier UTC instant.
-            var later = zone.GetAmbiguousTimeOffsets(local).Max();
+            var largerOffset = zone.GetAmbiguousTimeOffsets(local).Max();
             // converting zone time to UTC means subtracting the offset
-            return DateTime.SpecifyKind(local - later, DateTimeKind.Utc);
+            return DateTime.SpecifyKind(local - largerOffset, DateTimeKind.Utc);
         }
         return TimeZoneInfo.ConvertTimeToUtc(local, zone);
     }
